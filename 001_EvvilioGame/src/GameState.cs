@@ -74,6 +74,7 @@ public sealed class GameState
     /// </summary>
     public int GamePoints => Winner is null ? 0 : CubeValue * WinMultiplier;
     public bool Aborted { get; set; }
+    public bool Finished => Winner is not null || Aborted;
 
     public static GameState Opening()
     {

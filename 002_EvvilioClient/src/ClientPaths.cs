@@ -10,12 +10,12 @@ internal static class ClientPaths
             : InstalledDataDirectory;
 
     /// <summary>
-    /// EVVILIO_DATA_DIR is checked before ELVONEX_DATA_DIR, with LocalApplicationData/Evvilio as the
+    /// EVVILIO_DATA_DIR is checked before NINO65_DATA_DIR, with LocalApplicationData/Evvilio as the
     /// fallback. The path is made absolute once at type initialization, so later working-directory
     /// changes do not move it.
     /// </summary>
     private static readonly string InstalledDataDirectory = Path.GetFullPath(
-        Environment.GetEnvironmentVariable("EVVILIO_DATA_DIR") ?? Environment.GetEnvironmentVariable("ELVONEX_DATA_DIR")
+        Environment.GetEnvironmentVariable("EVVILIO_DATA_DIR") ?? Environment.GetEnvironmentVariable("NINO65_DATA_DIR")
         ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evvilio"));
 }

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Avalonia.Controls;
 
 namespace Evvilio.Client;
 
@@ -98,6 +99,9 @@ internal static class DevelopmentWindow
             return false;
         }
     }
+
+    /// <summary>Hides the test-pair button; a later profile with development access shows it again.</summary>
+    internal static void Remove(Button button) => button.IsVisible = false;
 
     internal static void LaunchPair()
     {

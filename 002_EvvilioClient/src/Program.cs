@@ -53,4 +53,12 @@ public partial class App:Avalonia.Application{
                 main.Opened+=async(_,_)=>await ReportDownloadLaunchAsync();
             }}
         base.OnFrameworkInitializationCompleted();}
+    // Reports the start of an installed build (the launcher passes --installed when it runs from
+    // Setup); a failed report is dropped.
+    private static async Task ReportDownloadLaunchAsync(){
+        if(!Environment.GetCommandLineArgs().Contains("--installed"))return;
+        try{
+            using var http=new HttpClient(new SessionIdentityHandler()){BaseAddress=ClientConnection.BaseAddress,Timeout=TimeSpan.FromSeconds(10)};
+            using var response=await http.PostAsJsonAsync("api/client/launch-report",new{version=typeof(App).Assembly.GetName().Version!.ToString(3),installed=true});
+        }catch(Exception){}}
 }

@@ -95,7 +95,7 @@ public static class SignedRelease
             // Walks each parent from the file's folder up to and including the root itself, so a
             // linked folder anywhere under the release tree is refused before any file is read
             // through it.
-            for (var parent = Path.GetDirectoryName(path); parent != null && parent.Length >= root.Length; parent = Path.GetDirectoryName(parent))
+            for (var parent = Path.GetDirectoryName(path); parent != null && parent.Length >= root.Length - 1; parent = Path.GetDirectoryName(parent))
                 if ((File.GetAttributes(parent) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Release directory links are forbidden.");
             VerifyFile(manifest, relative, path);
         }

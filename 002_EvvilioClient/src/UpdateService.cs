@@ -94,8 +94,9 @@ internal static class UpdateService
         var launcher = Environment.GetEnvironmentVariable("EVVILIO_LAUNCHER_PATH");
         if (string.IsNullOrEmpty(launcher)) throw new InvalidOperationException("The client was not started by the launcher.");
         var package = await DownloadAsync(release);
+        // Unpacking and hashing run off the UI thread.
+        await Task.Run(() => Install(release, package));
         if (!stillWanted()) return false;
-        Install(release, package);
         SignedRelease.WritePointer(DataRoot, new ReleasePointer(release.Version, Current.ToString()));
         if (forced) File.WriteAllText(ForcedAttemptFile, release.Version);
         var start = new ProcessStartInfo(launcher) { WorkingDirectory = Path.GetDirectoryName(launcher), UseShellExecute = false };

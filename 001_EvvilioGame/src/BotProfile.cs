@@ -132,7 +132,7 @@ public static class ProtocolIds
 	{
 		// Each part is prefixed with its length, so ("ab", "c") and ("a", "bc") produce different
 		// inputs; the versioned prefix separates these hashes from any other use of the same pair.
-		var raw = "elvonex-invitation-v1|" + actor.Length.ToString(CultureInfo.InvariantCulture) + ":" + actor + "|" +
+		var raw = "nino65-invitation-v1|" + actor.Length.ToString(CultureInfo.InvariantCulture) + ":" + actor + "|" +
 			requestId.Length.ToString(CultureInfo.InvariantCulture) + ":" + requestId;
 		// Only the first 32 hex characters are kept, so the identifier carries 128 of the 256 hash
 		// bits; lowercasing keeps it stable regardless of the hex casing.

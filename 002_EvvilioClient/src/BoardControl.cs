@@ -393,7 +393,7 @@ public sealed class BoardControl : Control
     }
     private Point LocationCenter(Rect d,GameState state,int location,Side side,bool source)
     {
-        if(location==25){bool t=side==Side.Red;int count=side==Side.Red?state.RedBar:state.WhiteBar;var p=BarLayerPositions(t).Take(Math.Max(1,Math.Min(count,6))).Last();return At(d,p.X,p.Y);}
+        if(location==25){bool t=side==Side.Red;int barCount=side==Side.Red?state.RedBar:state.WhiteBar;var p=BarLayerPositions(t).Take(Math.Max(1,Math.Min(barCount,6))).Last();return At(d,p.X,p.Y);}
         if(location==0)return At(d,Reversed?Layout.OffRightX:Layout.OffLeftX,side==Side.White?Layout.OffBottom-Math.Max(0,state.WhiteOff-1)*Layout.OffStep:Layout.OffTop+Math.Max(0,state.RedOff-1)*Layout.OffStep);
         bool top=location>=13;int slot=top?24-location:location-1;if(Reversed)slot=11-slot;int count=Math.Abs(state.Points[location]);if(source)count=Math.Max(1,count);
         var stack=PointLayerPositions(slot,top).Take(Math.Max(1,Math.Min(count,12))).ToArray();
@@ -459,7 +459,7 @@ public sealed class BoardControl : Control
     }
     private static void DrawOffTrayDivider(DrawingContext c,Rect d,double nx)
     {
-        var center=d.X+d.Width*nx,y=d.Y+d.Height*.5;
+        double center=d.X+d.Width*nx,y=d.Y+d.Height*.5;
         double w=d.Width*.052,h=d.Height*.058;
         var shadow=new Rect(center-w/2+3,y-h/2+4,w,h);
         c.FillRectangle(new SolidColorBrush(Color.FromArgb(135,45,17,6)),shadow,3);
@@ -536,7 +536,7 @@ public sealed class BoardControl : Control
         {
             bool dark=row==1;
             var overlay=new SolidColorBrush(Color.FromArgb(178,dark?(byte)90:(byte)255,dark?(byte)32:(byte)240,dark?(byte)24:(byte)208));
-            c.FillRectangle(overlay,new Rect(destination.X+size*.08,destination.Y+size*.08,size*.84,size*.84),size*.13);
+            c.FillRectangle(overlay,new Rect(destination.X+size*.08,destination.Y+size*.08,size*.84,size*.84),(float)(size*.13));
         }
     }
     private Rect DoublingCubeRect(Rect d)

@@ -38,6 +38,22 @@ internal static partial class ClientGameLog
         }
     }
 
+    private static void Append(string text)
+    {
+        lock (Gate)
+        {
+            // A log that cannot be written is skipped, so diagnostics never break the game.
+            try
+            {
+                Directory.CreateDirectory(ClientPaths.DataDirectory);
+                File.AppendAllText(Path.Combine(ClientPaths.DataDirectory, "client.log"), text);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+
     private static async Task DrainAsync()
     {
         StringBuilder batch = new();

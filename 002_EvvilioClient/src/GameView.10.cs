@@ -13,20 +13,6 @@ namespace Evvilio.Client;
 
 public sealed partial class GameView : UserControl,IDisposable
 {
-    /// <summary>
-    /// Every field has a default, so a record built without arguments gives the base preferences.
-    /// </summary>
-    internal sealed record UserPreferences(
-        bool Reversed = false,
-        bool PlayerUsesDark = false,
-        bool AutoRoll = false,
-        bool AutoBearOff = false,
-        bool Sound = true,
-        string? LayoutJson = null,
-        int Version = 0,
-        string BotLevel = "9",
-        bool FastAnimations = false);
-
     sealed record LocalProfile(bool CanUseDevelopment = false);
     sealed class AnalysisMoment
     {

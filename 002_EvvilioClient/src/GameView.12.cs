@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -6,13 +7,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Evvilio.Game;
-using Evvilio.Game.Mcts;
 
 namespace Evvilio.Client;
 
 public sealed partial class GameView : UserControl, IDisposable
 {
-    private async Task<bool> ReplayMoves(IReadOnlyList<Move> moves, bool replacesLastMove, bool isDrop, bool automatedTest)
+    private async Task<bool> Move(IReadOnlyList<Move> moves, bool isDrop, bool replacesLastMove, bool automatedTest = false)
     {
         if (disposed || moves.Count == 0)
             return false;
@@ -56,9 +56,9 @@ public sealed partial class GameView : UserControl, IDisposable
                 if (!await Post(
                     $"api/session-game/commands/{endpoint}",
                     new { from = move.From, to = move.To, die = move.Die },
-                    animate: false,
+                    deferPresentation: false,
                     committed,
-                    automated: automatedTest))
+                    automatedTest: automatedTest))
                     return false;
                 // Cloned after the post so the animation compares the board before and after the
                 // server applied the move.
@@ -86,7 +86,7 @@ public sealed partial class GameView : UserControl, IDisposable
         }
     }
 
-    private async void RefreshAnalysis()
+    private async void OpenAnalysis(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (!analysisButton.IsVisible)
             return;
@@ -96,7 +96,85 @@ public sealed partial class GameView : UserControl, IDisposable
         await RefreshServerState();
     }
 
-    private async Task ProcessResignation(string reason)
+    /// <summary>
+    /// Re-reads the game, as Resume does, for the watchdog and the analysis. A pending command is
+    /// named so the server's receipt can confirm it, and a command whose outcome stayed unknown is
+    /// sent again afterwards; Post drops it when the state read shows the game moved on.
+    /// </summary>
+    private async Task RefreshServerState()
+    {
+        if (disposed || watchdogRefreshInFlight || gameId is null)
+            return;
+        watchdogRefreshInFlight = true;
+        long session = stateCursor.Session;
+        PendingCommand? command = pendingCommand;
+        // The watchdog cancels this wait to start a fresh read while a command is pending.
+        var wait = gameChangeWait = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        bool refreshed = false;
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"api/session-game?afterVersion={presentationVersion}");
+            request.Headers.TryAddWithoutValidation("X-Elvonex-Game-Id", gameId);
+            request.Headers.TryAddWithoutValidation("X-Elvonex-Compact-Snapshot", "1");
+            request.Headers.TryAddWithoutValidation("X-Evvilio-Profile-Revision", current?.ProfileRevision ?? "none");
+            if (command is not null)
+                request.Headers.TryAddWithoutValidation("X-Elvonex-Pending-Command-Id", command.Id);
+            using var response = await http.SendAsync(request, wait.Token);
+            if (HandleAccountRejection(response, request, session) || !response.IsSuccessStatusCode)
+                return;
+            var snapshot = await response.Content.ReadFromJsonAsync<GameEnvelope>(new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, wait.Token);
+            if (snapshot is null || disposed || session != stateCursor.Session || !AcceptSnapshot(snapshot, session))
+                return;
+            refreshed = true;
+            // The receipt names the last command the server applied. Post stops waiting for that
+            // command's reply and takes the state accepted here as its outcome.
+            if (command is { Confirmed: false } && ReferenceEquals(command, pendingCommand) && snapshot.CommandReceipt?.Id == command.Id)
+            {
+                command.Confirmed = true;
+                command.ResponseWait.Cancel();
+            }
+            await PresentRemoteEvents(snapshot, session);
+            // Requested analysis details replace the progress view once the server has finished
+            // the analysis.
+            if (analysisDetailsRequested && !snapshot.AnalysisPending)
+            {
+                analysisDetailsRequested = false;
+                BuildAnalysis();
+            }
+            Update();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            LogClient("game_refresh_failed", new { gameId, exception.Message });
+        }
+        finally
+        {
+            watchdogRefreshInFlight = false;
+            gameChangeWait = null;
+            wait.Dispose();
+        }
+        if (refreshed && !disposed && interruptedPlay is { } retry)
+        {
+            interruptedPlay = null;
+            await Post(retry.Path, retry.Body, false, null, false, retry);
+        }
+    }
+
+    /// <summary>
+    /// Keeps a command whose outcome is unknown, so the next state read sends it again under the
+    /// same request id.
+    /// </summary>
+    private void QueueAmbiguousRetry(string path, object? body, string requestId, long session, long? expectedVersion)
+    {
+        if (disposed || session != stateCursor.Session || gameId is null || expectedVersion is null)
+            return;
+        interruptedPlay = new(requestId, gameId, session, expectedVersion.Value, path, body!);
+    }
+
+    private async Task RunAutomation(string reason)
     {
         if (disposed)
             return;
@@ -119,11 +197,11 @@ public sealed partial class GameView : UserControl, IDisposable
                 await RunAutomatedPlay();
             return;
         }
-        // Automation acts only on Black's turn and only when no drag, animation, request or
-        // pending decision is in progress.
+        // Automation acts only on the local player's (White's) turn and only when no drag,
+        // animation, request or pending decision is in progress.
         if (resignationOverlay.IsVisible || automationSuspended || board.IsDraggingChecker || presentationInFlight || doubleFlowInFlight || diceRolling || requestsInFlight > 0 ||
             moveAnimationGate.CurrentCount == 0 || current is null || current.State.Finished ||
-            current.State.Turn != Side.Black || current.AwaitingOpponentDecision || current.DoubleOfferPending ||
+            current.State.Turn != Side.White || current.AwaitingOpponentDecision || current.DoubleOfferPending ||
             current.ResignationOfferPending || current.ClockPaused)
             return;
         LogClient("automation_started", new { reason, state = StateSummary() });

@@ -26,7 +26,7 @@ public sealed partial class GameView : UserControl, IDisposable
         public const int DiceFrameMs = 20;
     }
 
-    internal async Task RunQaCaptureAsync(Func<string, Task> capture)
+    internal async Task RunVisualQa(Func<string, Task> capture)
     {
         // Waits for an idle, loaded game so captures do not race a request, a presentation or a
         // move animation.
@@ -121,13 +121,13 @@ public sealed partial class GameView : UserControl, IDisposable
                     Recommended = "8→4, 6→4",
                     PlayedMoves = new Evvilio.Game.Move[2]
                     {
-                        new Evvilio.Game.Move(8, 4, 4, isHit: false),
-                        new Evvilio.Game.Move(8, 6, 2, isHit: false)
+                        new Evvilio.Game.Move(8, 4, 4, Hit: false),
+                        new Evvilio.Game.Move(8, 6, 2, Hit: false)
                     },
                     RecommendedMoves = new Evvilio.Game.Move[2]
                     {
-                        new Evvilio.Game.Move(8, 4, 4, isHit: false),
-                        new Evvilio.Game.Move(6, 4, 2, isHit: false)
+                        new Evvilio.Game.Move(8, 4, 4, Hit: false),
+                        new Evvilio.Game.Move(6, 4, 2, Hit: false)
                     }
                 }
             }
@@ -186,7 +186,7 @@ public sealed partial class GameView : UserControl, IDisposable
         }
     }
 
-    private async Task StartNewGameAsync()
+    internal async Task StartNew()
     {
         if (disposed)
         {
@@ -286,7 +286,7 @@ public sealed partial class GameView : UserControl, IDisposable
         }
     }
 
-    private async Task ToggleDevelopmentPauseAsync()
+    private async Task ToggleDevelopmentPanel()
     {
         if (!optionButton.IsVisible || !automatedTestPlayer.IsEnabled)
         {

@@ -71,6 +71,24 @@ public sealed partial class GameView : UserControl, IDisposable
         close.Focus();
     }
 
+    /// <summary>
+    /// One line of the match games table: number, winner, points and cumulative score. The header
+    /// line is bold and gold, the game lines white.
+    /// </summary>
+    private static void Row(StackPanel rows, string number, string winner, string points, string score, bool header)
+    {
+        Grid row = new() { ColumnDefinitions = new ColumnDefinitions("40,*,80,150"), ColumnSpacing = 8 };
+        foreach ((string text, int column) in new[] { (number, 0), (winner, 1), (points, 2), (score, 3) })
+            row.Children.Add(new TextBlock
+            {
+                Text = text,
+                Foreground = header ? Brushes.Wheat : Brushes.White,
+                FontWeight = header ? FontWeight.Bold : FontWeight.Normal,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            }.WithColumn(column));
+        rows.Children.Add(row);
+    }
+
     private void RefreshSeriesCountdown()
     {
         seriesProgress.IsVisible = resultOverlay.IsVisible &&
@@ -225,10 +243,10 @@ public sealed partial class GameView : UserControl, IDisposable
                 case "move" when snapshot.LegalMoves.Length > 0:
                     Move move = snapshot.LegalMoves[
                         Random.Shared.Next(snapshot.LegalMoves.Length)];
-                    await Move(move, automatedPlay: true);
+                    await Move([move], false, false, automatedTest: true);
                     break;
                 case "double/accept" or "resign/accept":
-                    await RespondToOffer(true, automatedPlay: true);
+                    await RespondToOffer(true, automatedTest: true);
                     break;
                 case "end-turn" or "pass-closed-home":
                     await ContinueTurn(true);

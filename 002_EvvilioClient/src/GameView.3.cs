@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Evvilio.Game;
 using Evvilio.Update;
-using BackgammonText = Evvilio.Game.GameText;
 #pragma warning disable CA1416
 
 namespace Evvilio.Client;
@@ -64,7 +63,7 @@ public sealed partial class GameView : UserControl, IDisposable
             }
             var pair = queuedPresentation.First();
             var item = pair.Value;
-            var opponentEvent = item.Before.Turn == Side.O;
+            var opponentEvent = item.Before.Turn == Side.Red;
             // Opponent rolls always animate; an own roll animates only when it is the version the
             // caller confirmed, or when no version was given.
             if (item.Kind == "roll" && item.After.Die1 > 0 && (opponentEvent || item.StateVersion == confirmedOwnRollVersion || confirmedOwnRollVersion is null))
@@ -129,15 +128,15 @@ public sealed partial class GameView : UserControl, IDisposable
         for (var index = 1; index <= 11; index++) Require(PlayAndUndo(roll, secondary, gap) == (index == 11 ? 11 : 0), "a version gap or rapid repeated identical moves were counted incorrectly");
     }
     /// <summary>
-    /// Builds a test envelope whose allowed actions come from the rules for side X: roll and double
+    /// Builds a test envelope whose allowed actions come from the rules for White: roll and double
     /// before dice, or pass-closed-home when the bar is blocked, and move or end-turn after dice.
     /// </summary>
     static GameEnvelope Envelope(GameState state, long version)
     {
         var autoBearOff = state.WhiteOff >= 11;
         // Doubling can be queued only outside Crawford, below a cube of 64, with the cube centred
-        // or owned by X.
-        var queueDouble = !state.Finished && !state.Crawford && state.CubeValue < 64 && (state.CubeOwner is null || state.CubeOwner == Side.X);
+        // or owned by White.
+        var queueDouble = !state.Finished && !state.Crawford && state.CubeValue < 64 && (state.CubeOwner is null || state.CubeOwner == Side.White);
         return new()
         {
             GameId = "test-game", ProtocolVersion = 1, State = state.Clone(), StateVersion = version, ServerNow = DateTimeOffset.UtcNow,
@@ -145,7 +144,7 @@ public sealed partial class GameView : UserControl, IDisposable
             LegalMoves = BackgammonRules.LegalNextMoves(state).ToArray(),
             Human = new() { Id = "a", Name = "Player A", Avatar = "A" }, Opponent = new() { Id = "b", Name = "Player B", Avatar = "B" },
             CanAutoBearOffTurn = autoBearOff, CanQueueDouble = queueDouble,
-            AllowedActions = state.Finished || state.Turn != Side.X ? [] : state.Die1 is 0 ? BackgammonRules.BarEntryCompletelyBlocked(state, Side.X) ? ["pass-closed-home", "resign"] : state.Crawford ? ["roll", "resign"] : ["roll", "double", "resign"]
+            AllowedActions = state.Finished || state.Turn != Side.White ? [] : state.Die1 is 0 ? BackgammonRules.BarEntryCompletelyBlocked(state, Side.White) ? ["pass-closed-home", "resign"] : state.Crawford ? ["roll", "resign"] : ["roll", "double", "resign"]
                 : BackgammonRules.LegalNextMoves(state).Count > 0 ? ["move", "resign"] : ["end-turn", "pass-blocked-turn", "complete-auto-bear-off", "resign"]
         };
     }
@@ -319,7 +318,7 @@ public sealed partial class GameView : UserControl, IDisposable
             RatingSettled?.Invoke(snapshot.Human.Id, snapshot.Series?.Rating ?? snapshot.Human.Rating);
         SyncCheckerInput();
         // Polls every 300 ms while waiting on the opponent and every 2 s otherwise.
-        gameWatchdog.Interval = !snapshot.State.Finished && (snapshot.State.Turn == Side.O || snapshot.AwaitingOpponentDecision)
+        gameWatchdog.Interval = !snapshot.State.Finished && (snapshot.State.Turn == Side.Red || snapshot.AwaitingOpponentDecision)
             ? TimeSpan.FromMilliseconds(300)
             : TimeSpan.FromSeconds(2);
         if (!snapshot.AwaitingOpponentDecision && !snapshot.DoubleOfferPending && !snapshot.ResignationOfferPending && !qaDoubleOverlay)

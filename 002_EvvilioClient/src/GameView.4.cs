@@ -23,7 +23,7 @@ namespace Evvilio.Client;
 public sealed partial class GameView : UserControl, IDisposable
 {
     private readonly string opponentId = "bot-01";
-    private readonly string botLevel = "Expert";
+    private string botLevel = "Expert";
     private string? gameId;
     private GameEnvelope? current;
     private readonly SemaphoreSlim moveAnimationGate = new(1, 1);

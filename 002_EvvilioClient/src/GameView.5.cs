@@ -17,7 +17,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Evvilio.Game;
-using static Evvilio.Client.Ui;
 
 namespace Evvilio.Client;
 

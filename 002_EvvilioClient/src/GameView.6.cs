@@ -162,7 +162,7 @@ public sealed partial class GameView : UserControl, IDisposable
         if (automationSuspended)
             board.DiscardQueuedTaps();
         else if (board.HasReadyQueuedTaps)
-            Dispatcher.UIThread.Post(board.FlushAnimationTaps);
+            Dispatcher.UIThread.Post(FlushBoardTaps);
         // When a rating refill player is set on a finished game, the ratings in the header are
         // hidden and the summary shows the refill note instead.
         bool summaryRanks = current.State.Finished && current.RatingRefillPlayerId != null;
@@ -390,7 +390,7 @@ public sealed partial class GameView : UserControl, IDisposable
                     : current.SeriesDecisionPending || HasAction("next-round")
                         ? T("המשחק הבא", "Continue to next game")
                         : current.CanRequestRematch
-                            ? current.State.Kind == Game.MatchKind.Series
+                            ? current.State.Kind == Game.MatchKind.Match
                                 ? T("סדרה נוספת", "Another match") : T("משחק נוסף", "Next game")
                     : UiText.OpponentLeft(languageCode));
             summaryLobby.Classes.Set("dismissAction", !current.SeriesDecisionPending);

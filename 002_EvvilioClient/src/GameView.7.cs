@@ -263,6 +263,11 @@ public sealed partial class GameView : UserControl, IDisposable
   try{await RollDice(false);}finally{autoRollInFlight=false;}
  }
  static readonly JsonSerializerOptions GameJson=new(JsonSerializerDefaults.Web);
+ /// <summary>
+ /// One JSON line {"type":…,"data":…} per event in client.log. Board input is the hot, routine event
+ /// and goes through the log's queue; every other event is written at once.
+ /// </summary>
+ static void LogClient(string type,object? data)=>ClientGameLog.Write(JsonSerializer.Serialize(new{type,data},GameJson),type=="board_input");
  object StateSummary()=>current is{}?new{current.State.Turn,current.State.Finished,current.State.Die1,current.State.Die2,remaining=current.State.RemainingDice.ToArray(),current.State.WhiteOff,current.State.RedOff,legalMoveCount=current.LegalMoves.Length,can=current.CanAutoBearOffTurn,autoRoll=autoRoll.IsChecked,autoBearOff=autoBearOff.IsChecked,diceRolling,autoRollInFlight,autoBearingOff,requestsInFlight,boardBusy=board.IsBusy}:null;
  /// <summary>
  /// The button is dimmed and made unclickable, not disabled.

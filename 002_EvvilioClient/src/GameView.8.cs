@@ -151,17 +151,6 @@ public sealed partial class GameView : UserControl, IDisposable
     {
         return !options.IsVisible;
     }
-    private void RememberInterruptedPlay(ref MutationScope scope)
-    {
-        // Records the command only while it is unconfirmed, the scope belongs to the current
-        // automated run and session, and the view is not disposed, so a reply arriving after a new
-        // run, session or disposal leaves interruptedPlay untouched.
-        if (scope.automatedTest && scope.testRun == automatedPlay && !disposed && scope.session == stateCursor.Session && scope.command != null && !scope.command.Confirmed)
-        {
-            interruptedPlay = new(scope.command.Id, scope.command.Game, scope.session, scope.command.ExpectedVersion,
-                scope.path, scope.body);
-        }
-    }
     private void FlushBoardTaps()
     {
         board.FlushAnimationTaps();

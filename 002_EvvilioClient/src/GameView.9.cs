@@ -88,8 +88,8 @@ public sealed partial class GameView : UserControl, IDisposable
             var path = request.RequestUri!.AbsolutePath;
             // The preferences reply carries the development flags only when autoplay is enabled;
             // otherwise it returns the bare preferences object.
-            if (path == "/api/preferences") { var value = new { Reversed = false, PlayerUsesDark = false, AutoRoll = false, Sound = false, LayoutJson = "Expert" }; return CanAutoPlayDevelopment ? Json(new { value, CanUseDevelopment, CanAutoPlayDevelopment }) : Json(value); }
-            if (path == "/api/local/profile") return Json(new { isDeveloper = CanUseDevelopment });
+            if (path == "/api/preferences") { var value = new { Reversed = false, PlayerUsesDark = false, AutoRoll = false, Sound = false, LayoutJson = "Expert" }; return CanAutoPlayDevelopment ? Json(new { preferences = value, canUseDevelopment = CanUseDevelopment, canAutoPlayDevelopment = CanAutoPlayDevelopment }) : Json(value); }
+            if (path == "/api/local/profile") return Json(new { CanUseDevelopment });
             if (request.Method == HttpMethod.Get)
             {
                 // Records the pending command id header from each read so tests can check that a
@@ -108,7 +108,7 @@ public sealed partial class GameView : UserControl, IDisposable
             // so MaximumConcurrentMutations shows whether the client ever sent two at once.
             ++MutationCalls; MutationPaths.Add(path); ++active; MaximumConcurrentMutations = Math.Max(MaximumConcurrentMutations, active);
             if (request.Headers.Contains("X-Evvilio-Development-Autoplay")) AutomatedPaths.Add(path);
-            MutationId = request.Headers.GetValues("X-Elvonex-Request-Id").Single(); MutationQuery = request.RequestUri!.Query;
+            MutationId = request.Headers.GetValues("X-Nino65-Request-Id").Single(); MutationQuery = request.RequestUri!.Query;
             try
             {
                 if (RejectNextMutation is { } rejected)

@@ -12,4 +12,10 @@ internal static class LayoutExtensions
         Grid.SetRow(control, row);
         return control;
     }
+
+    public static T WithColumn<T>(this T control, int column) where T : Control
+    {
+        Grid.SetColumn(control, column);
+        return control;
+    }
 }

@@ -400,6 +400,7 @@ public sealed partial class GameView : UserControl, IDisposable
             await WaitUntil(arrow.ArrowVisible);
             await WaitUntil(new ProgressFillScope { progress = client.humanTurnProgress, arrowScope = arrow }.FillVisible);
             await WaitUntil(new ResignScope { view = client }.ResignPresented);
+            Require(!client.userOptions.Children.OfType<Control>().Where(option => option.IsVisible).Any(client.IsHiddenOrBelowUserOptions), "a game option is clipped");
             passed.Add("layout");
         }
 
@@ -448,7 +449,7 @@ public sealed partial class GameView : UserControl, IDisposable
             await WaitUntil(() => wire.ReadCalls > reads && !client.watchdogRefreshInFlight, wait);
             Require(CountDiceSoundStarts(rollId) == 1 && client.current.StateVersion == 2, "a state read replayed the roll");
             var moves = new MoveAnimationScope { view = client, wire = wire };
-            await WaitUntil(() => !moves.DiceAnimating());
+            await WaitUntil(() => !moves.DiceAnimating() && client.CanAcceptInput());
             var tap = client.current.LegalMoves.First(move => move.From == 8 && move.Die == 3);
             Require(await client.SubmitCheckerIntent(new CheckerMoveIntent([tap], false)) && moves.MovePosted() && client.current.State.Points[5] == 1 && client.board.State.Points[5] == 1, "the tapped move was not played");
             Require(wire.MutationQuery == "?afterVersion=2" && wire.MaximumConcurrentMutations == 1, "a command did not name the presented version or overlapped another");
@@ -646,10 +647,12 @@ public sealed partial class GameView : UserControl, IDisposable
             await WaitUntil(() => client.optionButton.IsVisible && client.automatedTestPlayer.IsVisible);
             client.optionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await WaitUntil(pause.PausedWithOptions, wait);
+            Require(!client.OptionsHidden(), "the development options did not open with the pause");
             // The automated player resumes the clock and then plays with the development header.
             client.automatedTestPlayer.IsChecked = true;
             client.automatedTestPlayer.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await WaitUntil(pause.AutomatedRequestSent, wait);
+            Require(client.OptionsHidden(), "the development options stayed open while the automated player runs");
             await WaitUntil(pause.ReachedVersion, wait);
             // A refused automated command hides the development tools.
             wire.RejectNextMutation = HttpStatusCode.Forbidden;

@@ -10,18 +10,12 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Themes.Fluent;
 using Evvilio.Game;
-using Evvilio.Game.Web;
 using Evvilio.Update;
 using System.Collections;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 namespace Evvilio.Client;
 public sealed partial class MainWindow:Window{
-/// <summary>
-/// After reconciling, a missing acceptance or one that already has a game id closes the dialog;
-/// only a confirmed acceptance without a game id starts the game.
-/// </summary>
-async Task ReconcileIncomingAcceptance(ulong generation){await game.ReconcileIncomingAcceptance(generation);if(game.pendingIncomingAcceptance==null||game.pendingIncomingAcceptance.GameId!=null)dialog.Close();else if(game.pendingIncomingAcceptance.Confirmed)StartIncomingAcceptedGame();}
 /// <summary>
 /// The step is used, then incremented, so names run 00-name, 01-name; past 99 the width grows to
 /// three digits.
@@ -32,11 +26,6 @@ Task CaptureQaStep(ref int step,string name)=>CaptureQa($"{step++:00}-{name}");
 /// 007-code-name.
 /// </summary>
 Task CaptureQaStep(ref int step,string code,string name)=>CaptureQa($"{step++:000}-{code}-{name}");
-/// <summary>
-/// The control's local size is mapped into window coordinates; the transform is assumed to exist,
-/// so the control must be attached to this window.
-/// </summary>
-Rect Bounds(Control control)=>new Rect(control.Bounds.Size).TransformToAABB(control.TransformToVisual(this)!.Value);
 /// <summary>
 /// Relies on the first friend row being a Border around a Grid whose first child is a TextBlock;
 /// any other layout throws on the casts.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
@@ -38,6 +39,27 @@ public sealed partial class MainWindow : Window
         // the state the window had before.
         if (change.Property == WindowStateProperty && WindowState != WindowState.Minimized)
             wasMaximized = WindowState == WindowState.Maximized;
+    }
+
+    /// <summary>
+    /// Makes the next game view read the saved preferences, its sound choice included, from the
+    /// server instead of a cached copy.
+    /// </summary>
+    private void ApplyAudioPreferences() => GetGamePreferences().CheckedAt = DateTimeOffset.MinValue;
+
+    /// <summary>
+    /// Once open, the saved origin is applied again when a screen still shows it, since a window
+    /// manager may place a new window by itself.
+    /// </summary>
+    private void RestoreConfigurationPosition()
+    {
+        try
+        {
+            if (File.Exists(WindowFile) && JsonSerializer.Deserialize<WindowPlacement>(File.ReadAllText(WindowFile)) is { } saved &&
+                Screens.All.Any(screen => ShowsSavedPlacement(screen, saved)))
+                Position = new PixelPoint(saved.X, saved.Y);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { }
     }
 
     private static bool IsSeriesHost(LobbyEntry entry, OpenSeriesRow row) =>
@@ -111,7 +133,7 @@ public sealed partial class MainWindow : Window
             new FriendPlayer(game.Opponent, game.OpponentAvatar, (string?)null, game.OpponentRating),
             game.Id);
 
-    private async void OpenAccountOverlay()
+    private async void OpenAccountOverlay(object? sender, RoutedEventArgs e)
     {
         if (AccountOverlay.IsVisible || lobbyActionInFlight || invitationDialogOpen ||
             GameHost.IsVisible) return;

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
     /// Runs one QA pass for a screen. It captures the normal, hover and pressed states, and checks
     /// that hover only lights the feedback layer and never the surface, text or border.
     /// </summary>
-    private async Task RunQaAsync(Control parent, string screen)
+    private async Task CheckButtons(string screen, Control parent)
     {
         // This short pause lets layout and templates apply before the visual tree is searched, so
         // the buttons have real bounds.
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
             buttons.Select(button => screen + "\t" + button));
     }
 
-    private async Task UpdateInstallerLinkAsync()
+    private async Task CheckGameUpdateAsync()
     {
         if (DevelopmentWindow.IsActive) return;
         // The next check time is set before the await, so other triggers during the request wait a
@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
         InstallerUpdateLink.IsVisible = gameUpdate != null;
     }
 
-    private async Task StartWhenDownloadChecked(bool retry)
+    private async Task CheckStartupUpdateAsync(bool retry)
     {
         // This guard stops a second run while one is in progress, for example when Retry is
         // clicked again, and after the lobby has started.
@@ -178,14 +178,14 @@ public sealed partial class MainWindow : Window
 
     // One themed dialog for a clock choice. Every user action completes
     // a single TaskCompletionSource; an escape callback closes the overlay while answering null.
-    private async Task<(int Target, string Pace)?> OpenClockChoiceAsync(bool chooseTarget,
-        int target, bool publishingSeries = false, string? confirmLabel = null, bool allowSingle = false)
+    private async Task<(int Target, string Pace)?> ChooseClock(string confirmLabel, int target,
+        bool chooseTarget = false, bool publishingSeries = false, bool allowSingle = false)
     {
         // The dialog refuses while another dialog, a game or the away overlay is open. Null means
         // the same as cancel.
         if (clockDialogOpen || embeddedDialogEscape != null || accountBlocked || GameHost.IsVisible || AwayOverlay.IsVisible)
             return null;
-        var title = publishingSeries ? confirmLabel! : T("משך וקצב המשחק", "Game length and pace");
+        var title = publishingSeries ? confirmLabel : T("משך וקצב המשחק", "Game length and pace");
         // Continuations run asynchronously so the awaiting code does not run inline inside a click
         // handler.
         var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -194,14 +194,14 @@ public sealed partial class MainWindow : Window
         var pace = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemsSource = paces.Select(value => DialogChoice(PaceLabel(value))).ToArray(),
+            ItemsSource = paces.Select(value => DialogChoice(ClockLabel(value))).ToArray(),
             SelectedIndex = 1
         };
         var points = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemsSource = targets.Select(value => DialogChoice(allowSingle && value == 1 ? T("משחק בודד", "Single game")
-                : value + (Hebrew() ? " סיבובים" : " games"))).ToArray(),
+                : value + (hebrew ? " סיבובים" : " games"))).ToArray(),
             SelectedIndex = allowSingle ? 0 : target == 3 ? 0 : target == 7 ? 2 : 1
         };
         var paceChoices = ClockChoices(pace);
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
             foreach (ComboBoxItem item in combo.ItemsSource!) item.Foreground = Brushes.White;
         }
 
-        var ok = new Button { Content = WhiteLabel(confirmLabel!) };
+        var ok = new Button { Content = WhiteLabel(confirmLabel) };
         ok.Classes.Add("primaryAction");
         var cancel = new Button { Content = T("ביטול", "Cancel") };
         cancel.Classes.Add("dismissAction");
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
         ok.Padding = cancel.Padding = new Thickness(12, 0);
         ok.FontWeight = FontWeight.Bold;
         (int Target, string Pace)? answer = null;
-        ok.Click += (_, _) => { answer = (allowSingle && points.SelectedIndex == 0 ? 1 : target == 3 ? 3 : target == 7 ? 7 : 5,
+        ok.Click += (_, _) => { answer = (chooseTarget ? targets[points.SelectedIndex] : target,
             paces[pace.SelectedIndex]); closed.TrySetResult(); };
         cancel.Click += (_, _) => closed.TrySetResult();
         var content = new StackPanel { Margin = new Thickness(22), Spacing = 12 };
@@ -258,4 +258,48 @@ public sealed partial class MainWindow : Window
         finally { clockDialogOpen = false; }
         return answer;
     }
+
+    private static ComboBoxItem DialogChoice(string text) => new() { Content = text };
+
+    /// <summary>
+    /// Shows content as a sheet over the whole window until closed completes. The sheet is the last
+    /// child of the root panel; its transparent background takes the clicks without dimming the
+    /// lobby, and Escape runs the escape callback while it is shown.
+    /// </summary>
+    private async Task ShowEmbeddedDialog(Control content, double width, TaskCompletionSource closed, Action escape)
+    {
+        var root = (Panel)Content!;
+        var sheet = new Border
+        {
+            Background = Brushes.Transparent,
+            Child = new Border
+            {
+                Child = content,
+                MaxWidth = width,
+                Background = new SolidColorBrush(Color.Parse("#102E39")),
+                BorderBrush = new SolidColorBrush(Color.Parse("#C89545")),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            }
+        };
+        root.Children.Add(sheet);
+        embeddedDialogEscape = escape;
+        try
+        {
+            await closed.Task;
+        }
+        finally
+        {
+            root.Children.Remove(sheet);
+            if (embeddedDialogEscape == escape) embeddedDialogEscape = null;
+        }
+    }
+
+    /// <summary>
+    /// After the away screen the update link is checked at once instead of at the next minute.
+    /// </summary>
+    private Task ScheduleGameUpdateCheckAsync() =>
+        CanApplyUpdate ? CheckGameUpdateAsync() : Task.CompletedTask;
 }

@@ -13,7 +13,7 @@ namespace Evvilio.Client;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task RefreshFriends(bool afterSave)
+    private async Task RefreshFriends(bool afterSave = false)
     {
         if (accountBlocked || GameHost.IsVisible || AwayOverlay.IsVisible) return;
         if (friendRefreshInFlight)
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task RefreshOwnProfile(bool force)
+    private async Task RefreshOwnProfile(bool force = false)
     {
         // Only one profile refresh runs at a time; without force, calls are ignored until
         // profileRefreshAfter, which the finally block pushes 3 seconds past each attempt.
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
         // intervals that started before the player left.
         nextDirectoryRefresh = profileRefreshAfter = nextMessageCheck = nextUpdateCheck = DateTimeOffset.MinValue;
         invitationTimer.Start();
-        PollLobbyMessages(false);
+        _ = CheckMessagesAsync(false);
         await PollInvitations();
     }
 }

@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     /// the next language starts. Each pass resets account, tab and invitation state, so the first
     /// language cannot leave anything behind for the second.
     /// </summary>
-    private async Task RunQaCurrent()
+    private async Task RunInteractionVisualQa()
     {
         var languages = new[] { "he", "en" };
         for (var index = 0; index < languages.Length; index++)

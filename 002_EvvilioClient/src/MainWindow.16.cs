@@ -24,7 +24,7 @@ namespace Evvilio.Client;
 
 public sealed partial class MainWindow : Window {
 #pragma warning disable CS0618
-    private async Task RunVisualQa() {
+    private async Task RunMultilingualVisualQa() {
         Width = 1280;
         Height = 854;
         await Task.Delay(300);

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         ExitConfirmButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
-    private async Task UpdateFriendAvailabilityAsync()
+    private async Task SaveFriendAvailability()
     {
         // Ignores repeat toggles while a save is in flight and while the account is blocked.
         if (accountBlocked || friendAvailabilitySaving)

@@ -51,7 +51,7 @@ public sealed partial class MainWindow
         // Resuming a game requires an account that is not blocked, a held lease, the resume
         // variable being set, and no game already on screen.
         if (!accountBlocked && accountLease is not null &&
-            !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("ELVONEX_RESUME_GAME_ID")) &&
+            !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("NINO65_RESUME_GAME_ID")) &&
             !GameHost.IsVisible)
             await OpenGame(BotRoster.Default);
     }
@@ -215,7 +215,7 @@ public sealed partial class MainWindow
             // The modulo by 20 assumes there are at least 20 entries in legendBots.
             var opponent = playing ? legendBots[(i + 7) % 20].UserName : "";
             single.Add(new(bot, opponent, bot.IsPrivate ? "private" : playing ? "playing" : "available",
-                playing ? 1 + i % 8 : 0, null, null, AvatarVerified: true));
+                playing ? 1 + i % 8 : 0, null, null));
         }
         for (var i = 0; i < legendBots.Length; i++)
         {
@@ -225,12 +225,12 @@ public sealed partial class MainWindow
             var playing = !bot.IsPrivate && i % 4 == 0;
             var opponent = playing ? legendBots[(i + 13) % 20].UserName : "";
             match.Add(new(bot, opponent, bot.IsPrivate ? "private" : playing ? "playing" : "available",
-                playing ? 2 + i % 10 : 0, null, null, AvatarVerified: true));
+                playing ? 2 + i % 10 : 0, null, null));
         }
         RenderRecentGames(Enumerable.Range(0, 8).Select(i => new HistoryGame(
             "qa-" + i, 900 + i * 17, BotRoster.All[i].UserName, BotRoster.All[i].Avatar,
             i % 3 == 0 ? "loss" : "win", i % 3 == 0 ? -2 : 1 + i % 3, "qa",
-            DateTimeOffset.UtcNow.AddDays(-i).ToString("O"), null, AvatarVerified: true)));
+            DateTimeOffset.UtcNow.AddDays(-i).ToString("O"), null)));
     }
 
     private void UpdateOwnRank()

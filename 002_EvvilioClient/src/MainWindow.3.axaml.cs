@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task StartLobby()
+    private async Task StartLobbyAsync()
     {
         if (lobbyStarted || !IsVisible)
         {
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
         GameSurface.IsEnabled = true;
         RequiredUpdateOverlay.IsVisible = false;
         string? pairGameId = DevelopmentWindow.PairGameId;
-        bool paired = pairGameId != null && await OpenSessionGame(pairGameId);
+        bool paired = pairGameId != null && await OpenSessionGame(pairGameId, T("יריב", "Opponent"), 1);
         if (paired && GameHost.Content is GameView gameView)
         {
             gameView.StartPairedDevelopmentPlay();
@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ShowOutgoingInvitation(HumanInvitation invitation, string opponentName)
+    private async Task WaitForInvitation(HumanInvitation invitation, string opponentName)
     {
         OutgoingInvitationContext context = new()
         {
@@ -320,6 +320,220 @@ public sealed partial class MainWindow : Window
         finally
         {
             scope.stop?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// State of the incoming-invitation dialog. Accepting posts under the acceptance's request id,
+    /// which is kept across retries; the watcher closes the dialog once the invitation is no longer
+    /// pending, and the caller then opens an acceptance that has its game.
+    /// </summary>
+    private sealed class IncomingInvitationDialog
+    {
+        public MainWindow owner = null!;
+        public HumanInvitation invitation = null!;
+        public Window dialog = null!;
+        public ProgressBar progress = null!;
+        public Button accept = null!;
+        public Button decline = null!;
+        public CancellationTokenSource stop = null!;
+
+        public void OnDialogOpened(object? sender, EventArgs e) => ApplyNativeTitleBarColors(dialog, true);
+
+        /// <summary>
+        /// After a confirmed acceptance, accept stays disabled while decline stays available, so
+        /// the player can still withdraw while the opponent decides.
+        /// </summary>
+        public void ConfirmRecipient()
+        {
+            accept.IsEnabled = false;
+            accept.Content = WhiteLabel(owner.T("ממתינים להחלטת היריב", "Request sent to opponent"));
+        }
+
+        public void OnTimerTick(object? sender, EventArgs e)
+        {
+            var left = Math.Max(0, (invitation.ExpiresAt - DateTimeOffset.UtcNow).TotalSeconds);
+            progress.Value = left;
+            // Closing on expiry sends no decline; the server's expiry governs.
+            if (left <= 0) dialog.Close();
+        }
+
+        public async void OnAcceptClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (!accept.IsEnabled) return;
+            PendingIncomingAcceptance context = owner.pendingIncomingAcceptance ??= new(invitation);
+            context.InFlight = true;
+            accept.IsEnabled = decline.IsEnabled = false;
+            try
+            {
+                using var request = owner.InvitationRequest(HttpMethod.Post, $"api/invitations/{invitation.Id}/accept", requestId: context.RequestId);
+                using var response = await owner.lobbyHttp.SendAsync(request);
+                if (response.IsSuccessStatusCode)
+                {
+                    var result = await response.Content.ReadFromJsonAsync<InvitationAccept>(new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    if (result?.Invitation.Id == invitation.Id && !string.IsNullOrWhiteSpace(result.GameId))
+                    {
+                        context.GameId = result.GameId;
+                        dialog.Close();
+                    }
+                    else if (result?.Invitation.Id == invitation.Id && result.Invitation.RecipientConfirmed)
+                    {
+                        context.Confirmed = true;
+                        ConfirmRecipient();
+                    }
+                    else context.UnknownOutcome = true;
+                }
+                // A 4xx other than 408 is a definite refusal unless an earlier attempt had an
+                // unknown outcome; then the watcher reconciles it.
+                else if (!context.UnknownOutcome && (int)response.StatusCode is >= 400 and < 500 and not 408)
+                    owner.pendingIncomingAcceptance = null;
+                else context.UnknownOutcome = true;
+            }
+            catch (Exception)
+            {
+                context.UnknownOutcome = true;
+            }
+            finally
+            {
+                context.InFlight = false;
+                accept.IsEnabled = !context.Confirmed && owner.pendingIncomingAcceptance is not null;
+                decline.IsEnabled = true;
+                owner.EndLobbyAction();
+            }
+        }
+
+        public async void OnDeclineClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (!decline.IsEnabled) return;
+            accept.IsEnabled = decline.IsEnabled = false;
+            try
+            {
+                using var request = owner.InvitationRequest(HttpMethod.Post, $"api/invitations/{invitation.Id}/decline");
+                using var response = await owner.lobbyHttp.SendAsync(request);
+                await owner.ReconcileIncomingAcceptance();
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                dialog.Close();
+            }
+        }
+
+        /// <summary>
+        /// Escape goes through the decline button, so it obeys the same enabled check.
+        /// </summary>
+        public void OnDialogKeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Escape) return;
+            e.Handled = true;
+            decline.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        }
+
+        public async Task WatchInvitationAsync()
+        {
+            while (true)
+            {
+                await Task.Delay(500, stop.Token);
+                try
+                {
+                    using var request = owner.InvitationRequest(HttpMethod.Get, OutgoingInvitationTracker.RecoveryPath(invitation.Id));
+                    using var response = await owner.lobbyHttp.SendAsync(request, stop.Token);
+                    if (!response.IsSuccessStatusCode) continue;
+                    var all = await response.Content.ReadFromJsonAsync<HumanInvitation[]>(
+                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, stop.Token) ?? [];
+                    if (all.Any(value => value.Id == invitation.Id && value.Status == "pending")) continue;
+                    await Dispatcher.UIThread.InvokeAsync(async () =>
+                    {
+                        await owner.ReconcileIncomingAcceptance(all);
+                        // A withdrawn invitation, or an acceptance that has its game, closes the
+                        // dialog; the caller opens the game.
+                        if (owner.pendingIncomingAcceptance?.Invitation.Id != invitation.Id ||
+                            owner.pendingIncomingAcceptance.GameId != null)
+                            dialog.Close();
+                    });
+                }
+                catch (Exception error) when (error is not OperationCanceledException)
+                {
+                }
+            }
+        }
+    }
+
+    private sealed class OutgoingInvitationContext
+    {
+        public MainWindow owner = null!;
+        public HumanInvitation invitation = null!;
+    }
+
+    /// <summary>
+    /// State of the "waiting for a reply" sheet. The watcher reads the invitation by its recovery
+    /// path while the lobby poll is paused for the dialog, and the sheet closes once the tracker
+    /// reports it accepted or ended.
+    /// </summary>
+    private sealed class OutgoingInvitationDialog
+    {
+        public OutgoingInvitationContext context = null!;
+        public string? terminalStatus;
+        public TaskCompletionSource dialog = null!;
+        public ProgressBar progress = null!;
+        public TextBlock message = null!;
+        public Button cancel = null!;
+        public CancellationTokenSource stop = null!;
+
+        public async void OnCancelClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (!cancel.IsEnabled) return;
+            cancel.IsEnabled = false;
+            var owner = context.owner;
+            await owner.CancelOutstandingInvitation();
+            // A cancel that lost the race with an acceptance leaves the game to open.
+            if (owner.outgoingInvitation.Pending is not { } pending || pending.GameId != null)
+            {
+                terminalStatus ??= "cancelled";
+                dialog.TrySetResult();
+            }
+            else cancel.IsEnabled = true;
+        }
+
+        public void CancelFromEscape() => cancel.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        public async Task WatchInvitationAsync()
+        {
+            var owner = context.owner;
+            var invitation = context.invitation;
+            while (true)
+            {
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                    progress.Value = Math.Max(0, (invitation.ExpiresAt - DateTimeOffset.UtcNow).TotalSeconds));
+                await Task.Delay(500, stop.Token);
+                try
+                {
+                    using var request = owner.InvitationRequest(HttpMethod.Get, OutgoingInvitationTracker.RecoveryPath(invitation.Id));
+                    using var response = await owner.lobbyHttp.SendAsync(request, stop.Token);
+                    if (!response.IsSuccessStatusCode) continue;
+                    var mine = (await response.Content.ReadFromJsonAsync<HumanInvitation[]>(
+                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true }, stop.Token) ?? [])
+                        .FirstOrDefault(value => value.Id == invitation.Id);
+                    if (mine is null) continue;
+                    await Dispatcher.UIThread.InvokeAsync(() =>
+                    {
+                        var observation = owner.outgoingInvitation.Observe(mine.Id, mine.Status, mine.GameId);
+                        if (observation == OutgoingInvitationObservation.Terminal)
+                        {
+                            terminalStatus = mine.Status;
+                            owner.pendingInvitationCreation = null;
+                        }
+                        if (observation is OutgoingInvitationObservation.Terminal or OutgoingInvitationObservation.Accepted
+                            || owner.outgoingInvitation.Pending?.InvitationId != invitation.Id)
+                            dialog.TrySetResult();
+                    });
+                }
+                catch (Exception error) when (error is not OperationCanceledException)
+                {
+                }
+            }
         }
     }
 }

@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
         BuildRows(source, host, current, ascending, playable);
     }
 
-    private void BuildRows(List<LobbyEntry> source, StackPanel host, string column, bool ascending, bool playable)
+    private void BuildRows(List<LobbyEntry> source, StackPanel host, string column, bool ascending, bool playable = true)
     {
         // Unknown tags fall back to sorting by rating. "Action" sorts the same way as "Status".
         IEnumerable<LobbyEntry> ordered = column switch

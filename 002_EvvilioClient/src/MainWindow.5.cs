@@ -42,16 +42,44 @@ public sealed partial class MainWindow : Window
     private void InitializeLobbyMessages()
     {
         Closed += (_, _) => messageHttp.Dispose();
-        invitationTimer.Tick += (_, _) => _ = PollLobbyMessages();
+        invitationTimer.Tick += (_, _) => _ = CheckMessagesAsync();
     }
 
-    private async Task PollLobbyMessages(bool force = false)
+    private async Task CheckMessagesAsync(bool force = false)
     {
         // A 426 response pins the next check to the maximum time, so polling stops until something
         // resets it, and turns the view into a synthetic required-update message. When the server
-        // names the automatic method, the message gets three pages and a positive delay.
+        // names the automatic method, the message is marked for an automatic update.
         if (CanShowLobbyMessage && (force || DateTimeOffset.UtcNow >= nextMessageCheck))
-            try { using var response = await messageHttp.GetAsync(MessageEndpoint(languageCode)); if ((int)response.StatusCode == 426) { nextMessageCheck = DateTimeOffset.MaxValue; lobbyGameMinimum = Version.TryParse(response.Headers.TryGetValues("x-evvilio-min-version", out var values) ? values.FirstOrDefault() : null, out var minimum) ? minimum : lobbyGameMinimum; closeAwayMessageAfterContact = false; var automaticApply = response.Headers.TryGetValues("x-evvilio-update-method", out var methods) && methods.Any(method => string.Equals(method, "automatic", StringComparison.Ordinal)); lobbyMessage = new LobbyMessage(0, "required-update", automaticApply ? new[] { "ready", "preparing", "required" } : new[] { "required" }, new Dictionary<string, string>(), new Dictionary<string, string>(), new Dictionary<string, MessageButton[]>(), automaticApply ? 20000 : 0, [], [], string.Empty); CloseLobbyMessage(); PostedMoveRetryUntil = DateTimeOffset.MinValue; if (response.StatusCode == HttpStatusCode.Forbidden) { RequiredUpdateOverlay.IsVisible = false; ExitOverlay.IsVisible = false; AwayOverlay.IsVisible = false; AccountOverlay.IsVisible = false; LobbyRoot.Opacity = 1; LobbyRoot.IsEnabled = true; SetGameChromeVisible(false); smartMenuVisible = false; UpdateResponsiveChrome(); StatusText.Text = T("יש להתעדכן כדי להמשיך לשחק.", "Update is required to continue playing."); updateNoticeShown = true; } return; } if (response.StatusCode == HttpStatusCode.NoContent) nextMessageCheck = DateTimeOffset.UtcNow.AddHours(55 + Random.Shared.Next(-300, 301)); else if (response.IsSuccessStatusCode) { var message = JsonSerializer.Deserialize<LobbyMessage>(await response.Content.ReadAsStreamAsync()); if (message is not null && !messageExpired.Contains(message.Id) && (message.Mode is "required-update" or "block-play" ? message.MinimumVersion is null || Version.Parse(message.MinimumVersion) > (Version.TryParse(GameVersion, out var gameVersion) ? gameVersion : default) : messageSeen.GetValueOrDefault(message.Id) != message.Revision && OperatingSystem.IsBrowser() && message.Mode == "notice")) { lobbyMessage = message; lobbyMessagePage = message.Mode == "required-update" ? message.Initial ?? message.Pages.Keys.First() : message.Pages.TryGetValue("initial", out var initial) && message.Pages.ContainsKey(initial) ? initial : message.Pages.Keys.First(); lobbyMessageHistory.Clear(); messageAutomaticAttempt = message.Mode == "required-update"; lobbyGameMinimum = Version.TryParse(message.MinimumVersion, out var minimum) && (lobbyGameMinimum is null || minimum > lobbyGameMinimum) ? minimum : lobbyGameMinimum; RenderLobbyMessage(); if (lobbyMessage?.Mode == "required-update") { RequiredUpdateOverlay.IsVisible = false; ExitOverlay.IsVisible = false; AwayOverlay.IsVisible = false; AccountOverlay.IsVisible = false; LobbyRoot.Opacity = 1; LobbyRoot.IsEnabled = true; SetGameChromeVisible(false); smartMenuVisible = false; UpdateResponsiveChrome(); updateNoticeShown = true; } if (lobbyMessage?.Mode == "required-update" && (lobbyMessage.RequiredDelayMilliseconds <= 0 || lobbyMessage.AutomaticVersion is not null) && UpdateService.CanForceUpdate(await UpdateService.CheckAsync(CancellationToken.None), lobbyGameMinimum)) _ = ApplyLobbyMessageUpdate(false); } }
+            try
+            {
+                using var response = await messageHttp.GetAsync(MessageEndpoint(languageCode));
+                if ((int)response.StatusCode == 426)
+                {
+                    nextMessageCheck = DateTimeOffset.MaxValue;
+                    lobbyGameMinimum = Version.TryParse(response.Headers.TryGetValues("x-evvilio-min-version", out var values) ? values.FirstOrDefault() : null, out var minimum) ? minimum : lobbyGameMinimum;
+                    var automaticApply = response.Headers.TryGetValues("x-evvilio-update-method", out var methods) && methods.Any(method => string.Equals(method, "automatic", StringComparison.Ordinal));
+                    lobbyMessage = new LobbyMessage("required-update", 0, "required-update", lobbyGameMinimum?.ToString() ?? string.Empty, "required", automaticApply, new Dictionary<string, string>(), new Dictionary<string, MessageButton[]>());
+                    lobbyMessagePage = null;
+                    RenderLobbyMessage();
+                    return;
+                }
+                if (response.StatusCode == HttpStatusCode.NoContent) nextMessageCheck = DateTimeOffset.UtcNow.AddHours(55 + Random.Shared.Next(-300, 301));
+                else if (response.IsSuccessStatusCode)
+                {
+                    var message = JsonSerializer.Deserialize<LobbyMessage>(await response.Content.ReadAsStreamAsync());
+                    if (message is not null && message.Pages.Count > 0 && (lobbyMessage?.Id != message.Id || lobbyMessage.Revision != message.Revision) && (message.Mode is "required-update" or "block-play" ? string.IsNullOrEmpty(message.MinimumVersion) || Version.Parse(message.MinimumVersion) > MessageClientVersion : message.Mode == "notice"))
+                    {
+                        lobbyMessage = message;
+                        lobbyMessagePage = message.Pages.ContainsKey(message.Start) ? message.Start : message.Pages.Keys.First();
+                        lobbyMessageHistory.Clear();
+                        messageAutomaticAttempt = message.Mode == "required-update";
+                        lobbyGameMinimum = Version.TryParse(message.MinimumVersion, out var minimum) && (lobbyGameMinimum is null || minimum > lobbyGameMinimum) ? minimum : lobbyGameMinimum;
+                        if (lobbyMessage.Mode == "required-update") { RequiredUpdateOverlay.IsVisible = false; ExitOverlay.IsVisible = false; AwayOverlay.IsVisible = false; AccountOverlay.IsVisible = false; LobbyRoot.Opacity = 1; LobbyRoot.IsEnabled = true; }
+                        RenderLobbyMessage();
+                        if (lobbyMessage?.Mode == "required-update" && lobbyMessage.AutoUpdate && UpdateService.CanForceUpdate(await UpdateService.CheckAsync(CancellationToken.None), lobbyGameMinimum, UpdateService.LastForcedAttempt(), false)) _ = ApplyLobbyMessageUpdate(false);
+                    }
+                }
         } catch (Exception error) { UpdateService.Log($"message {error.GetType().Name}"); }
     }
 
@@ -391,18 +419,18 @@ public sealed partial class MainWindow : Window
             ? FitWindowOrigin(origin, area, estimatedWidth, estimatedHeight)
             : origin;
         savePlacement = instanceIndex == 0;
-        wasMaximized = savePlacement && saved?.State == WindowState.Maximized;
+        wasMaximized = savePlacement && saved?.State == (int)WindowState.Maximized;
         Opened += (_, _) =>
         {
             if (instanceIndex == 0)
             {
                 ApplyAudioPreferences();
                 RestoreConfigurationPosition();
-                if (saved?.State == WindowState.Maximized)
+                if (saved?.State == (int)WindowState.Maximized)
                     WindowState = WindowState.Maximized;
                 return;
             }
-            var frame = this.GetFrameSize();
+            var frame = FrameSize;
             int width = frame is { } value ? (int)Math.Ceiling(value.Width) : estimatedWidth;
             int height = frame is { } value2 ? (int)Math.Ceiling(value2.Height) : estimatedHeight;
             // The cascade offset is 36 pixels scaled by this screen's height relative to the

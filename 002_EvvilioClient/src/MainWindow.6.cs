@@ -17,7 +17,6 @@ using Evvilio.Update;
 namespace Evvilio.Client;
 
 public sealed partial class MainWindow:Window{
- sealed partial record LocalProfile;
  /// <summary>
  /// Optional members default so a payload without them still builds: no game yet (GameId null),
  /// recipient not confirmed, "normal" pace, no series offer, and RequiresBoth false.
@@ -32,5 +31,4 @@ public sealed partial class MainWindow:Window{
  /// invitations.
  /// </summary>
  sealed record DirectoryPlayer(string Id,string Name,string Avatar,int Rating,string Status="available",string? Opponent=null,int Viewers=0,string GameType="single",InvitationAvailability? Invitations=null,string? Portrait=null,bool AcceptsInvitations=true);
- sealed partial record OnlinePlayer(string Id,string Name,string Avatar,int Rating,DateTimeOffset SeenAt);
 }

@@ -20,7 +20,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using Evvilio.Build;
 using Evvilio.Game;
 using Evvilio.Update;
 
@@ -28,31 +27,6 @@ namespace Evvilio.Client;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial record FriendList
-    {
-        /// <summary>
-        /// Backed by the field bdk; init-only, so the list is fixed once the record is built and
-        /// changes go through a new instance made with a with-expression.
-        /// </summary>
-        public FriendRow[] Friends
-        {
-            get => bdk;
-            init => bdk = value;
-        }
-
-        public string[] RequestedPlayers
-        {
-            get => bdl;
-            init => bdl = value;
-        }
-
-        public bool AcceptsInvitations
-        {
-            get => bdm;
-            init => bdm = value;
-        }
-    }
-
     private sealed record FriendPreview(string Contact, long Expires, string Proof, string Name);
 
     private sealed record FriendError(string ErrorCode);
@@ -70,6 +44,11 @@ public sealed partial class MainWindow : Window
 
         public string Code { get; }
     }
+
+    /// <summary>
+    /// The answer to a lobby message: which button of which message revision was pressed.
+    /// </summary>
+    private sealed record PostedMessageResult(string Id, int Revision, string ButtonId);
 
     private sealed record MessageButton(string Id, string Label, string Action, string Value, bool Primary);
 

@@ -85,6 +85,53 @@ public sealed partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Reads the error code of a failed friend call, only from a JSON body, as a message for the
+    /// user; any other body gives the generic text.
+    /// </summary>
+    private async Task<string> FriendErrorText(HttpResponseMessage response)
+    {
+        var failure = response.Content.Headers.ContentType?.MediaType == "application/json"
+            ? await response.Content.ReadFromJsonAsync<FriendError>()
+            : null;
+        return FriendRequestError.Text(failure?.ErrorCode, T);
+    }
+
+    /// <summary>
+    /// Saves the previewed friend. The save carries the preview the user saw under the request id
+    /// made for it, so a repeated confirm is the same request.
+    /// </summary>
+    private async void FriendConfirm_Click(object? sender, RoutedEventArgs e)
+    {
+        if (accountBlocked || friendSending || friendPreview is not { } preview || friendSaveRequestId is not { } requestId)
+            return;
+        var generation = accountGeneration;
+        SetFriendBusy(true);
+        try
+        {
+            using var request = InvitationRequest(HttpMethod.Post, "api/session/friends", preview, requestId);
+            using var response = await friendHttp.SendAsync(request);
+            if (generation != accountGeneration) return;
+            if (!response.IsSuccessStatusCode)
+            {
+                ShowFriendStatus(await FriendErrorText(response));
+                return;
+            }
+            FriendNameBox.Text = FriendContactBox.Text = "";
+            ClearFriendPreview();
+            await RefreshFriends(true);
+        }
+        catch (Exception error) when (error is HttpRequestException or OperationCanceledException or JsonException)
+        {
+            if (generation == accountGeneration)
+                ShowFriendStatus(T("לא הצלחנו לשמור את החבר. אפשר לנסות שוב.", "We couldn’t save the friend. Try again."));
+        }
+        finally
+        {
+            SetFriendBusy(false);
+        }
+    }
+
     private void FriendEdit_Click(object? sender, RoutedEventArgs e)
     {
         ClearFriendPreview();
@@ -170,6 +217,13 @@ public sealed partial class MainWindow
 
     private void RenderFriendRows()
     {
+        FriendRows.Children.Clear();
+        foreach (var row in SortedFriends())
+            FriendRows.Children.Add(FriendListRow(row));
+    }
+
+    private IEnumerable<FriendRow> SortedFriends()
+    {
         var rows = renderedFriends ?? [];
         // Column 1 sorts by the raw status string and column 2 sorts by the Online flag (false
         // before true). Name and then Id break ties, so equal keys always come out in the same
@@ -181,12 +235,13 @@ public sealed partial class MainWindow
             _ => rows.OrderBy(row => row.DisplayName, StringComparer.OrdinalIgnoreCase)
         }).ThenBy(row => row.Name, StringComparer.OrdinalIgnoreCase)
          .ThenBy(row => row.Id);
-        FriendRows.Children.Clear();
         // Reverse flips the whole ordering, tie-breakers included, so descending is the exact
         // mirror of ascending.
-        foreach (var row in friendAscending ? sorted : sorted.Reverse())
-            FriendRows.Children.Add(FriendListRow(row));
+        return friendAscending ? sorted : sorted.Reverse();
     }
+
+    private static string JoinDirectionArrow(string label, bool active, bool ascending) =>
+        active ? label + (ascending ? " ▲" : " ▼") : label;
 
     private Control FriendListRow(FriendRow row)
     {
@@ -232,10 +287,7 @@ public sealed partial class MainWindow
             var play = new Button { Content = WhiteLabel(T("שחק", "Play")), Margin = new Avalonia.Thickness(0),
                 IsEnabled = row.Online, ClickMode = ClickMode.Release };
             play.Classes.Add("primaryAction");
-            play.Click += async (_, _) =>
-            {
-                await PlayFriend(new FriendPlayer(row.Name, row.Avatar, row.Portrait, row.Rating), row.FriendId);
-            };
+            play.Click += InviteFriendClick(row);
             actions.Children.Add(play);
         }
         actions.Children.Add(remove);

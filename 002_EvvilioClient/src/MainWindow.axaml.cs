@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         // A user may host at most one open series, and no publish starts while another write or
         // lobby action is still running.
         if (accountBlocked || seriesWriteInFlight || lobbyActionInFlight || openSeries.Any(row => row.HostId == localUserId)) return;
-        (int points, string pace)? choice = await ChooseClock(T("פרסום סדרה", "Publish series"), 5, include95: true, includeCustom: true);
+        (int points, string pace)? choice = await ChooseClock(T("פרסום סדרה", "Publish series"), 5, chooseTarget: true, publishingSeries: true);
         if (choice is { } selected) await WriteSeries(HttpMethod.Post, "api/invitations/series", new { points = selected.points, pace = selected.pace });
     }
 

@@ -28,12 +28,6 @@ namespace Evvilio.Client
         CancellationTokenSource lobbyNetwork = new();
         LocalAccountLease? accountLease;
         bool accountBlocked = false;
-        static readonly string LanguageFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Evvilio","language.txt");
-        static readonly string LastOpponentFile = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Evvilio","last-opponent.txt");
         readonly List<LobbyEntry> single=[],match=[];
         bool hebrew=true;
         string languageCode="he",singleSort="Rating",matchSort="Rating";
@@ -54,7 +48,7 @@ namespace Evvilio.Client
         bool profileRefreshInFlight;
         DateTimeOffset profileRefreshAfter = DateTimeOffset.MinValue;
         DateTimeOffset nextHistoryRefresh;
-        (int Generation,string? Game) historyRevision=(-1,null);
+        (int revision,string? etag) historyRevision=(-1,null);
         int accountGeneration;
         int gamePreferencesGeneration=-1;
         GameView.PreferencesSession? gamePreferences=new(null,null);
@@ -83,6 +77,7 @@ namespace Evvilio.Client
         bool closingAfterPreferenceSave;
         bool clockDialogOpen=false;
         Action? embeddedDialogEscape;
+        Button? testBotAction,matchPreviewAction;
         readonly HttpClient friendHttp=new(new SessionIdentityHandler()){BaseAddress=ClientConnection.BaseAddress,Timeout=TimeSpan.FromSeconds(12)};
         FriendRow[] renderedFriends;
         bool friendAvailabilitySaving;
@@ -110,7 +105,7 @@ namespace Evvilio.Client
         bool wasMaximized,savePlacement;
         const int BotSeriesTarget=5;
         OpenSeriesRow[] openSeries=[];
-        (int Generation,string? Game) seriesRevision=(-1,null);
+        (int generation,string? tag) seriesRevision=(-1,null);
         readonly HashSet<string> openedPublishedSeries=new();
         bool seriesRefreshInFlight,seriesWriteInFlight;
 
@@ -194,7 +189,7 @@ namespace Evvilio.Client
         }
 
         async void ReturnFromAway_Click(object? sender,
-            Avalonia.Interactivity.RoutedEventArgs args)=>await ReturnFromAway();
+            Avalonia.Interactivity.RoutedEventArgs args)=>await ReturnFromAwayAsync();
         async Task ReturnFromAway()
         {
             if(!AwayOverlay.IsVisible) return;
@@ -257,7 +252,7 @@ namespace Evvilio.Client
                 // Releases the held directory response so the refresh inside ReturnFromAway can
                 // complete.
                 wire.HoldDirectory=false;
-                await window.ReturnFromAway();
+                await window.ReturnFromAwayAsync();
                 if(window.AwayOverlay.IsVisible||!window.invitationTimer.IsEnabled
                     ||wire.Requests<=1)
                     throw new InvalidOperationException(

@@ -16,7 +16,7 @@ namespace Evvilio.Client;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task BrowserSignIn()
+    private async Task ConnectGameAccount()
     {
         // Only one browser sign-in may run at a time; signInAttempt doubles as the flag Escape
         // uses to cancel it.
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void Window_KeyDown(object? sender, KeyEventArgs e)
+    private async void MainWindow_KeyDown(object? sender, KeyEventArgs e)
     {
         // Enter and Space are swallowed while a game is shown so they do not activate whatever
         // button holds focus behind the game.
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task RefreshDirectory(bool force)
+    private async Task RefreshDirectory(bool force = false)
     {
         // Unless forced, refreshes are throttled to one every five seconds, and never overlap; the
         // next allowed time is set before the request so a failure still waits out the interval.

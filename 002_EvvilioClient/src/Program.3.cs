@@ -579,7 +579,7 @@ public sealed partial class MainWindow : Window
     private void FriendsTab_Click(object? sender, RoutedEventArgs e)
     {
         SetLobbyTab(false, true);
-        RefreshFriends(force: false);
+        RefreshFriends(afterSave: false);
     }
 
     private async void FriendContact_KeyDown(object? sender, KeyEventArgs e)

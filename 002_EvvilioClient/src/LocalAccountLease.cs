@@ -90,8 +90,10 @@ internal sealed class LocalAccountLease : IDisposable
         {
             using Process process = Process.GetProcessById(owner.ProcessId);
             // A process that has exited or started at another time than recorded counts as dead; a
-            // missing id throws and also counts as dead.
-            return !process.HasExited && process.StartTime.ToUniversalTime().Ticks == owner.StartTime;
+            // missing id throws and also counts as dead. Another process may read the start time a
+            // few milliseconds apart (Linux derives it from the boot time), so a second of slack is
+            // allowed.
+            return !process.HasExited && Math.Abs(process.StartTime.ToUniversalTime().Ticks - owner.StartTime) < TimeSpan.TicksPerSecond;
         }
         catch (ArgumentException) { return false; }
         catch (InvalidOperationException) { return false; }

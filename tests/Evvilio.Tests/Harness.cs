@@ -128,3 +128,47 @@ public static class Ui
         }
     }
 }
+
+/// <summary>An Xvfb display for a client process that opens a window.</summary>
+public sealed class Display : IDisposable
+{
+    readonly Process process;
+    public string Name { get; }
+
+    public Display()
+    {
+        var number = 100 + Random.Shared.Next(800);
+        Name = ":" + number;
+        process = Process.Start(new ProcessStartInfo("Xvfb", $"{Name} -screen 0 1280x900x24 -nolisten tcp") { RedirectStandardError = true })!;
+        for (var attempt = 0; !File.Exists($"/tmp/.X11-unix/X{number}") && attempt < 100; attempt++) Thread.Sleep(50);
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(); process.WaitForExit(); } catch (InvalidOperationException) { }
+        process.Dispose();
+    }
+}
+
+/// <summary>The built client run as a process with its own data folder.</summary>
+public static class ClientProcess
+{
+    public static string Executable => Repo.Output("002_EvvilioClient", "Evvilio.Client.dll");
+
+    public static async Task<(int ExitCode, string Output)> Run(IDictionary<string, string?> environment, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Executable);
+        foreach (var argument in args) start.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        using var deadline = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+        try { await process.WaitForExitAsync(deadline.Token); }
+        catch (OperationCanceledException) { process.Kill(true); throw; }
+        return (process.ExitCode, await output + await error);
+    }
+
+    public static string NewDataDirectory() => Directory.CreateTempSubdirectory("evvilio-client-").FullName;
+}

@@ -50,7 +50,7 @@ internal static class DeviceSignIn
         using var content = new StringContent(
             await File.ReadAllTextAsync(enrollmentFile, cancellation), Encoding.UTF8, "application/json");
         using var response = await Http.PostAsync(
-            new Uri(website ?? Website, "/api/device/enrollments"), content, cancellation);
+            new Uri(website ?? new Uri(MainWindow.WebBase), "/api/device/enrollments"), content, cancellation);
         response.EnsureSuccessStatusCode();
         Store(await IssuedToken(response, cancellation));
     }
@@ -116,33 +116,12 @@ internal static class DeviceSignIn
     /// <summary>Revokes the token at the website, then forgets it; a failure keeps it stored.</summary>
     public static async Task SignOut(string token)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(Website, "/api/device/sign-out"));
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(MainWindow.WebBase), "/api/device/sign-out"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await Http.SendAsync(request);
         // 401: the website no longer knows the token, so it is signed out already.
         if (response.StatusCode != HttpStatusCode.Unauthorized) response.EnsureSuccessStatusCode();
         if (Token == token) File.Delete(TokenPath);
-    }
-
-    /// <summary>
-    /// The website of MainWindow.WebBase (same settings and HTTPS rule), for the calls whose
-    /// callers pass none.
-    /// </summary>
-    private static Uri Website
-    {
-        get
-        {
-            var address = new Uri(
-                Environment.GetEnvironmentVariable("EVVILIO_WEBSITE_URL")
-                ?? Environment.GetEnvironmentVariable("NINO65_WEBSITE_URL")
-                ?? "https://game-portal.example");
-            if (!address.IsLoopback && address.Scheme != Uri.UriSchemeHttps)
-            {
-                throw new InvalidOperationException("Website requires HTTPS.");
-            }
-
-            return address;
-        }
     }
 
     private static async Task<string> IssuedToken(HttpResponseMessage response, CancellationToken cancellation) =>

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     /// opened. The EVVILIO variable wins over the NINO65 one, and the built-in address is used
     /// only when both are unset.
     /// </summary>
-    private static string WebBase
+    internal static string WebBase
     {
         get
         {

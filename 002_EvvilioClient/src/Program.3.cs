@@ -327,6 +327,7 @@ public sealed partial class MainWindow : Window
         game.BackRequested += RequestReturnToLobby;
         game.AccountRejected += OnGameAccountRejected;
         game.RatingSettled += OnGameRatingSettled;
+        game.RematchRequested += OnRematchRequested;
         LobbyRoot.IsVisible = false; GameHost.Content = game; GameHost.IsVisible = true;
         ClearInvitationAvailability();
         var resume = Environment.GetEnvironmentVariable("NINO65_RESUME_GAME_ID");

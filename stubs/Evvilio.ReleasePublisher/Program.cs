@@ -120,8 +120,9 @@ static int Certificate(string directory)
 static void DotnetPublish(string project, string version, string output)
 {
     var start = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-    // No build servers are left running after the publisher exits.
-    foreach (var argument in new[] { "publish", project, "-c", "Release", $"-p:Version={version}", "-o", output, "--disable-build-servers", "-v", "q", "-nologo" })
+    // No build servers are left running after the publisher exits; the build goes to the work
+    // folder beside the output, so the repository's own bin/ and obj/ stay as they were.
+    foreach (var argument in new[] { "publish", project, "-c", "Release", $"-p:Version={version}", "-o", output, "--artifacts-path", output + ".build", "--disable-build-servers", "-v", "q", "-nologo" })
         start.ArgumentList.Add(argument);
     using var process = Process.Start(start) ?? throw new InvalidOperationException("dotnet did not start.");
     process.WaitForExit();

@@ -97,6 +97,7 @@ public class TwoClientTests
         await Ui.Until(() => first.State.Finished && second.State.Finished, "the game to end");
         Assert.Equal(Side.Red, first.State.Winner);
         Assert.Equal(Side.White, second.State.Winner);
+        Assert.Equal(2, second.State.GamePoints);
 
         // The winner asks for a rematch from the summary; the loser accepts it in the same view.
         var summary = second.Game!;

@@ -43,6 +43,7 @@ public sealed class BoardControl : Control
     private readonly Queue<(int From,(long SnapshotId,string Signature,string Stamp) Turn)> queuedTaps=new();
     private IPointer? capturedPointer; private bool? hoveredBoardAction,pressedBoardAction; private bool checkerRequestPending; private (long SnapshotId,string Signature,string Stamp) gestureTurn;
     private GameState? pendingDrop;
+    public BoardControl(){PointerPressed+=Pressed;PointerMoved+=Moved;PointerReleased+=Released;cubeRockTimer.Tick+=RefreshCubeRock;}
     public GameState State{get;set;}=GameState.Opening(); public IReadOnlyList<Move> LegalMoves{get;set;}=Array.Empty<Move>(); public bool Reversed{get;set;} public bool PlayerUsesDark{get;set;}=true; public bool Perspective{get;set;} public bool ShowLayoutGuide{get;set;}
     internal event Func<CheckerMoveIntent,Task<bool>>? MoveRequested;
     public MoveCorrection? MoveCorrection{get;set;}

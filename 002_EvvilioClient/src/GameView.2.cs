@@ -486,7 +486,7 @@ public sealed partial class GameView : UserControl, IDisposable
             int first = Math.Max(opening0.Die1, opening0.Die2);
             int second = Math.Min(opening0.Die1, opening0.Die2);
             await AnimateOpeningRoll(opening.RollId, opening0.Turn == Side.Red
-                ? first : second, opening0.Turn == Side.Red ? second : first,
+                ? second : first, opening0.Turn == Side.Red ? first : second,
                 opening0.Turn);
             await DrainPresentationEvents(session);
         }

@@ -20,7 +20,9 @@ namespace Evvilio.ServerStub;
 static partial class Stub
 {
     static readonly TimeSpan BotThinking = TimeSpan.FromSeconds(1.2);
-    static readonly RandomTestBot Bot = new();
+    // A --seed start option makes the dice and the bots' choices repeat from run to run.
+    static Random Dice = Random.Shared;
+    static RandomTestBot Bot = new();
 
     static int Pips(GameState s, Side side)
     {

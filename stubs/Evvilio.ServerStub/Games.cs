@@ -118,7 +118,7 @@ static partial class Stub
         if (g.Round > 0) (s.WhiteScore, s.RedScore) = (finished.WhiteScore, finished.RedScore);
         if (g.Target > 1 && !g.CrawfordPlayed && (s.WhiteScore == g.Target - 1 || s.RedScore == g.Target - 1)) s.Crawford = g.CrawfordPlayed = true;
         int white, red;
-        do (white, red) = (Random.Shared.Next(1, 7), Random.Shared.Next(1, 7));
+        do (white, red) = (Dice.Next(1, 7), Dice.Next(1, 7));
         while (white == red);
         s.Die1 = white;
         s.Die2 = red;
@@ -398,7 +398,7 @@ static partial class Stub
     static void Roll(Game g)
     {
         var before = g.State.Clone();
-        BackgammonRules.Roll(g.State);
+        BackgammonRules.Roll(g.State, Dice);
         g.RollId = Guid.NewGuid().ToString("N");
         Bump(g, "roll", before);
     }

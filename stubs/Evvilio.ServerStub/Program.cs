@@ -1,7 +1,7 @@
 // Stands in for the Evvilio game server and its website, which are outside this code: one process
 // on 127.0.0.1 that keeps everything in memory. Start:
 //   dotnet run --project stubs/Evvilio.ServerStub -- --port 5080 [--https-port 5443 --certificate <pfx>]
-//     [--messages <file>] [--releases <dir>] [--development <accountName,...>]
+//     [--messages <file>] [--releases <dir>] [--development <accountName,...>] [--seed <n>]
 using System.Net;
 using Evvilio.ServerStub;
 

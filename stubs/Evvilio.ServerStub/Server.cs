@@ -69,6 +69,7 @@ static partial class Stub
             StringComparer.OrdinalIgnoreCase);
         releases = configuration["releases"];
         if (configuration["messages"] is { } file) LoadMessages(file);
+        if (configuration.GetValue<int?>("seed") is int seed) (Dice, Bot) = (new Random(seed), new RandomTestBot(seed));
     }
 
     /// <summary>Maps one route; the handler runs under the lock after the sweep of timed state.</summary>

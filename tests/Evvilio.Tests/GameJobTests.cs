@@ -51,7 +51,7 @@ public class GameJobTests
         table.Click(table.Option("Fast"));
 
         await table.MyTurn();
-        if (table.Board.CanRoll) await table.Roll();
+        await table.Roll();
         var rolled = table.State.Clone();
         // A backward drop is refused by the board: nothing is sent.
         var from = table.Board.LegalMoves.Where(move => move.To != 0).Min(move => move.From);
@@ -64,7 +64,8 @@ public class GameJobTests
         table.Drag(table.Spot(dropped.From), table.Spot(dropped.To));
         await Ui.Until(() => table.Idle && table.State.RemainingDice.Count < rolled.RemainingDice.Count, "the dropped move");
         Assert.True(table.State.Points[dropped.To] > 0 && table.Board.CanUndo);
-        Assert.True(table.Board.LegalMoves.Count == 0 || !table.Board.CanContinue);
+        Assert.NotEmpty(table.Board.LegalMoves);
+        Assert.False(table.Board.CanContinue);
         table.Click(table.BoardAction(false));
         await Ui.Until(() => table.Idle && table.State.RemainingDice.Count == rolled.RemainingDice.Count, "the undo");
         Assert.Equal(rolled.Points, table.State.Points);
@@ -72,7 +73,8 @@ public class GameJobTests
         var tapped = table.Board.LegalMoves.Where(move => move.From == from).MaxBy(move => move.Die)!;
         table.Click(table.Spot(from));
         await Ui.Until(() => table.Idle && table.State.RemainingDice.Count < rolled.RemainingDice.Count, "the clicked move");
-        Assert.Equal([rolled.Points[from] - 1, 1], [table.State.Points[from], Math.Min(1, table.State.Points[tapped.To])]);
+        Assert.Equal(rolled.Points[from] - 1, table.State.Points[from]);
+        Assert.True(table.State.Points[tapped.To] > 0);
         await table.Play(() => table.Board.CanContinue);
         table.Click(table.BoardAction(true));
         await Ui.Until(() => table.State.Turn == Side.Red, "the bot's turn");
@@ -91,12 +93,13 @@ public class GameJobTests
         await table.Press("Back to lobby");
         await Ui.Until(() => window.Named<Control>("LobbyRoot").IsVisible, "the lobby");
         await Ui.Until(() => window.Named<StackPanel>("RecentGames").Text().Contains("VERYLONGNAME"), "the game in the recent games", 30);
+        await Close(window);
     }
 
     [AvaloniaFact]
     public async Task Doubles_and_a_resignation_are_offered_and_answered_by_the_pip_rules()
     {
-        using var server = new StandIn("--seed", "1");
+        using var server = new StandIn("--seed", "9");
         var table = await Invite(await Lobby(server, "cube"), "VERYLONGNAME");
         await table.MyTurn();
         // Single is less than the backgammon the bot threatens at the start, and it does not trail: refused.
@@ -110,6 +113,7 @@ public class GameJobTests
         // The bot takes a double while its pips are at most 115% of the doubler's.
         Assert.True(table.Board.CanDouble);
         table.Click(table.Cube);
+        await Ui.Until(() => table.Shows("The opponent is considering your doubling offer"), "the offer");
         await Ui.Until(() => table.State.CubeValue == 2, "the bot's answer");
         Assert.Equal(Side.Red, table.State.CubeOwner);
         Assert.True(table.Pips(Side.Red) * 100 <= table.Pips(Side.White) * 115);
@@ -119,6 +123,7 @@ public class GameJobTests
         await table.Press("Decline double");
         await Ui.Until(() => table.Shows("You declined the double"), "the summary");
         Assert.True(table.Shows("You lost") && table.Shows("2 points"));
+        await table.Close();
     }
 
     [AvaloniaFact]
@@ -133,7 +138,7 @@ public class GameJobTests
         dialog.ButtonWith("3 games").Press();
         dialog.ButtonWith("Find an opponent").Press();
         var table = await Table.Opened(window, 30);
-        Assert.True(table.Shows("Game 1 · Target 3 · You 0 · Opponent 0"));
+        await Ui.Until(() => table.Shows("Game 1 · Target 3 · You 0 · Opponent 0"), "the match");
 
         await table.ResignWhenTheBotTrails("Single");
         await Ui.Until(() => table.Shows("Game 1 · Target 3 · You 0 · Opponent 1"), "the first round's summary");
@@ -153,26 +158,20 @@ public class GameJobTests
         await table.Press("Leave match");
         await table.Press("Confirm leaving match");
         await Ui.Until(() => window.Named<Control>("LobbyRoot").IsVisible, "the lobby");
+        await Close(window);
     }
 
     [AvaloniaFact]
     public async Task In_game_options_are_saved_and_come_back_in_the_next_game_view()
     {
         using var server = new StandIn("--seed", "4");
-        var account = "options";
-        var window = await Lobby(server, account);
+        var window = await Lobby(server, "options");
         var table = await Invite(window, "VERYLONGNAME");
         await table.MyTurn();
         table.Click(table.Option("Auto bear-off"));
         table.Click(table.Option("Fast"));
         Assert.True(table.Option("Fast").Text().EndsWith("on"));
-        await table.Press("Resign");
-        await table.Press("Backgammon");
-        await table.Press("Back to lobby");
-        var closed = false;
-        window.Closed += (_, _) => closed = true;
-        window.Close();
-        await Ui.Until(() => closed, "the window to close");
+        await table.Close();
 
         // A new window reads the preferences back from the server.
         var again = new MainWindow();
@@ -182,6 +181,15 @@ public class GameJobTests
         await Ui.Until(() => next.Option("Fast").Text().EndsWith("on"), "the saved options");
         Assert.EndsWith("on", next.Option("Auto bear-off").Text());
         Assert.EndsWith("off", next.Option("Auto roll").Text());
+        await next.Close();
+    }
+
+    static async Task Close(Window window)
+    {
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Close();
+        await Ui.Until(() => closed, "the window to close");
     }
 
     /// <summary>A game view in the window, driven as a player would: mouse input on the board and its
@@ -254,11 +262,11 @@ public class GameJobTests
         public Point Cube => Image(State.CubeOwner is null ? board.Reversed ? board.Layout.OffRightX : board.Layout.OffLeftX : .5,
             State.CubeOwner switch { Side.Red => .105, Side.White => .895, _ => .5 });
 
-        public void Click(Point at, MouseButton button = MouseButton.Left)
+        public void Click(Point at)
         {
             window.MouseMove(at);
-            window.MouseDown(at, button);
-            window.MouseUp(at, button);
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
         }
 
         public void Click(Control control) => Click(control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value);
@@ -281,35 +289,47 @@ public class GameJobTests
 
         public async Task Roll()
         {
+            Assert.True(board.CanRoll, "the board offers no roll");
             Click(BoardAction(true));
             await Ui.Until(() => Idle && State.Die1 > 0, "the roll");
         }
 
-        /// <summary>Plays on until the condition holds or the game ends: the board's Roll, a click on the
-        /// first legal move's point, Continue; a double offered by the bot is taken, its resignation
-        /// refused. Bear-offs are left to the automatic option while it is on.</summary>
+        /// <summary>Plays on until the condition holds or the game ends: the board's Roll, a click on a
+        /// legal move's point, Continue; a double offered by the bot is taken, its resignation refused.
+        /// Once every checker is home, moves are left to the automatic bear-off while it is on.</summary>
         public async Task Play(Func<bool> until, double seconds = 60)
         {
             var idleSince = DateTime.UtcNow;
-            var bearOffClicks = 0;
+            var clicksAtHome = 0;
             await Ui.Until(() =>
             {
                 if (until() || State.Finished) return true;
+                var home = State.WhiteBar == 0 && State.Points.Skip(7).All(count => count <= 0);
                 if (Shown(view, "Accept double")) view.ButtonWith("Accept double").Press();
                 else if (Shown(view, "Reject")) view.ButtonWith("Reject").Press();
                 else if (!Idle) idleSince = DateTime.UtcNow;
                 else if (board.CanRoll) Click(BoardAction(true));
-                else if (board.LegalMoves.FirstOrDefault(move => move.To != 0) is { } move) Click(Spot(move.From));
-                else if (board.LegalMoves.Count > 0 && (!Option("Auto bear-off").Text().EndsWith("on") || DateTime.UtcNow - idleSince > TimeSpan.FromSeconds(3)))
+                else if (board.LegalMoves.Count > 0 && (!home || !Option("Auto bear-off").Text().EndsWith("on") || DateTime.UtcNow - idleSince > TimeSpan.FromSeconds(3)))
                 {
-                    bearOffClicks++;
-                    Click(Spot(board.LegalMoves[0].From));
-                    idleSince = DateTime.UtcNow;
+                    clicksAtHome += home ? 1 : 0;
+                    Click(Spot((board.LegalMoves.FirstOrDefault(move => move.To != 0) ?? board.LegalMoves[0]).From));
                 }
                 else if (board.CanContinue) Click(BoardAction(true));
                 return false;
             }, "the game to go on", seconds);
-            AutomaticBearOffs = State.WhiteOff - bearOffClicks;
+            AutomaticBearOffs = State.WhiteOff - clicksAtHome;
+        }
+
+        /// <summary>Resigns the game if it still runs, goes back to the lobby and closes the window.</summary>
+        public async Task Close()
+        {
+            if (!State.Finished)
+            {
+                await Press("Resign");
+                await Press("Backgammon");
+            }
+            await Press("Back to lobby");
+            await GameJobTests.Close(window);
         }
 
         public async Task ResignWhenTheBotTrails(string kind)

@@ -15,7 +15,8 @@ static partial class Stub
     static readonly Dictionary<string, string> Installations = [];
     static readonly Dictionary<string, string> DevelopmentTokens = [];
     static readonly Dictionary<string, string> PairGames = [];
-    static readonly JsonElement NoPreferences = JsonDocument.Parse("{}").RootElement.Clone();
+    // Nothing saved yet is answered as null, so the client keeps its own defaults (sound on).
+    static readonly JsonElement NoPreferences = JsonDocument.Parse("null").RootElement.Clone();
 
     static object Profile(Account a) => new
     {

@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Window
     {
         if (sender is Button button)
         {
-            Sort(ref singleSort, ref singleAscending, button.Tag?.ToString() ?? "Name", single, SingleRows!, playable: true);
+            Sort(ref singleSort, ref singleAscending, button.Tag?.ToString() ?? "Name", Filtered(single), SingleRows!, playable: true);
         }
     }
 

@@ -249,11 +249,7 @@ public sealed partial class MainWindow
         RefreshLobbyMessageLanguage();
         LobbyTitle.Text = T("מועדון השש־בש", "Backgammon club");
         LobbyHint.Text = T("בחרו חדר ושחקן — המשחק הבא במרחק לחיצה", "Choose a room and a player — your next game is one click away");
-        var availableCount = single.Count(x => x.Status == "available");
-        var playingCount = single.Count(x => x.Status == "playing");
-        var privateCount = single.Count(x => x.Status == "private");
-        AvailableCountText.Text = T($"● {availableCount} פנויים", $"● {availableCount} available");
-        ActiveCountText.Text = T($"◆ {playingCount} פעילים  •  {privateCount} פרטיים", $"◆ {playingCount} active  •  {privateCount} private");
+        ShowLobbyCounts();
         RecentGamesTitle.Text = T("משחקים אחרונים", "Recent games");
         UpdateOwnRank();
         QuickPlayButton.Content = QuickPlayCaption(QuickPlayLabel());
@@ -272,6 +268,16 @@ public sealed partial class MainWindow
         SetHeaders(SingleNameHeader, SingleOpponentHeader, SingleRatingHeader, SingleStatusHeader, SingleViewersHeader, SingleActionHeader);
         SetHeaders(MatchNameHeader, MatchOpponentHeader, MatchRatingHeader, MatchStatusHeader, MatchViewersHeader, MatchActionHeader);
         BuildRows(Filtered(single), SingleRows, singleSort, singleAscending, true); BuildRows(Filtered(match), MatchRows, matchSort, matchAscending, true);
+    }
+
+    /// <summary>The header counts of the single-game list, also refreshed when the directory changes.</summary>
+    private void ShowLobbyCounts()
+    {
+        var availableCount = single.Count(x => x.Status == "available");
+        var playingCount = single.Count(x => x.Status == "playing");
+        var privateCount = single.Count(x => x.Status == "private");
+        AvailableCountText.Text = T($"● {availableCount} פנויים", $"● {availableCount} available");
+        ActiveCountText.Text = T($"◆ {playingCount} פעילים  •  {privateCount} פרטיים", $"◆ {playingCount} active  •  {privateCount} private");
     }
 
     private void SetHeaders(Button name, Button opponent, Button rating, Button status, Button viewers, Button action)

@@ -213,6 +213,7 @@ public sealed partial class MainWindow : Window
                 match.AddRange(matchEntries);
                 BuildRows(Filtered(single), SingleRows, singleSort, singleAscending, true);
                 BuildRows(Filtered(match), MatchRows, matchSort, matchAscending, true);
+                ShowLobbyCounts();
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException)

@@ -128,6 +128,9 @@ public class LobbyJobTests
             var singleRows = window.Named<StackPanel>("SingleRows");
             Assert.Equal("Rating 500", window.Named<TextBlock>("MyRatingText").Text);
             Assert.Equal("Casual Player", window.Named<TextBlock>("MyRankText").Text);
+            var listed = (string status) => singleRows.Children.Count(row => Texts(row).Contains(status));
+            Assert.Equal($"● {listed("Available")} available", window.Named<TextBlock>("AvailableCountText").Text);
+            Assert.Equal($"◆ 0 active  •  {listed("Private")} private", window.Named<TextBlock>("ActiveCountText").Text);
 
             window.Named<Button>("SingleRatingHeader").Press();
             var ratings = singleRows.Children.Select(Rating).ToArray();

@@ -70,7 +70,7 @@ public class LobbyJobTests
         // The device token travels to HTTPS destinations only, so the stand-in serves HTTPS with the
         // publisher's local certificate, whose CA this user's store trusts for the test's length.
         var certificates = Directory.CreateTempSubdirectory("evvilio-cert-").FullName;
-        var publisher = Process.Start("dotnet", [Repo.Output("stubs/Evvilio.ReleasePublisher", "Evvilio.ReleasePublisher.dll"), "certificate", certificates]);
+        using var publisher = Process.Start("dotnet", [Repo.Output("stubs/Evvilio.ReleasePublisher", "Evvilio.ReleasePublisher.dll"), "certificate", certificates]);
         await publisher.WaitForExitAsync();
         var httpsPort = StandIn.FreePort();
         using var server = new StandIn("--https-port", httpsPort.ToString(), "--certificate", Path.Combine(certificates, "server.pfx"));
@@ -156,7 +156,7 @@ public class LobbyJobTests
 
             // A single game against a bot, resigned at once as a backgammon, lands in the recent games.
             var game = await PlayBot(window, "MaviTilki");
-            // A resignation asked for before the game's first snapshot settles can be dropped, so ask again.
+            // Pressed until the choices show: a press early in the opening does not always open them.
             await Ui.Until(() =>
             {
                 if (game.All<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && b.IsEffectivelyEnabled && b.Text() == "Resign") is { } resign) resign.Press();

@@ -50,10 +50,16 @@ public sealed partial class MainWindow : Window
         // A 426 response pins the next check to the maximum time, so polling stops until something
         // resets it, and turns the view into a synthetic required-update message. When the server
         // names the automatic method, the message is marked for an automatic update.
-        if (CanShowLobbyMessage && (force || DateTimeOffset.UtcNow >= nextMessageCheck))
+        // One request at a time, so a reply can be matched to the message shown when it was sent.
+        if (CanShowLobbyMessage && !messageRequest && (force || DateTimeOffset.UtcNow >= nextMessageCheck))
             try
             {
+                messageRequest = true;
+                var shown = lobbyMessage;
                 using var response = await messageHttp.GetAsync(MessageEndpoint(languageCode));
+                // A message answered or replaced while this request was out is not shown again from
+                // its stale reply.
+                if (!ReferenceEquals(shown, lobbyMessage)) return;
                 if ((int)response.StatusCode == 426)
                 {
                     nextMessageCheck = DateTimeOffset.MaxValue;
@@ -80,7 +86,7 @@ public sealed partial class MainWindow : Window
                         if (lobbyMessage?.Mode == "required-update" && lobbyMessage.AutoUpdate && UpdateService.CanForceUpdate(await UpdateService.CheckAsync(CancellationToken.None), lobbyGameMinimum, UpdateService.LastForcedAttempt(), false)) _ = ApplyLobbyMessageUpdate(false);
                     }
                 }
-        } catch (Exception error) { UpdateService.Log($"message {error.GetType().Name}"); }
+        } catch (Exception error) { UpdateService.Log($"message {error.GetType().Name}"); } finally { messageRequest = false; }
     }
 
     private void RefreshLobbyMessageLanguage()

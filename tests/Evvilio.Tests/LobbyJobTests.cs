@@ -249,6 +249,8 @@ public class LobbyJobTests
             window.ButtonWith("Back").Press();
             window.ButtonWith("Got it").Press();
             await Ui.Until(() => !overlay.IsVisible, "the message answered");
+            await Task.Delay(1500);
+            Assert.False(overlay.IsVisible);
             using var api = Api(server, token);
             Assert.Equal(HttpStatusCode.NoContent, (await api.GetAsync("api/device/lobby-messages?lang=en")).StatusCode);
         }
@@ -264,13 +266,14 @@ public class LobbyJobTests
         try
         {
             var game = await PlayBot(window, "MaviTilki");
-            await Ui.Until(() => Shown(game, "Development"), "the development button");
+            // The human's card comes last in the header.
+            var human = () => Texts(game).LastOrDefault(text => text.EndsWith("pips remaining"));
+            await Ui.Until(() => human() is not null && Shown(game, "Development"), "the game and its development button");
             game.ButtonWith("Development").Press();
             await Ui.Until(() => Shown(game, "Capture"), "the development panel");
             game.ButtonWith("Capture").Press();
             Assert.NotEmpty(Directory.GetFiles(TestApp.DataDirectory, "layout-*.png"));
 
-            var human = () => Texts(game).Last(text => text.EndsWith("pips remaining"));
             var start = human();
             Toggle(game.All<ToggleButton>().Single(b => b.Text().Contains("Automated test player")));
             await Ui.Until(() => human() != start, "the automated player's move", 30);

@@ -219,6 +219,7 @@ public class LobbyJobTests
 
             window.Named<Button>("ReturnFromAwayButton").Press();
             await Ui.Until(() => !away.IsVisible && window.Named<Control>("LobbyRoot").IsEnabled, "the lobby again");
+            // The return restarted the idle clock, so the next timer ticks keep the lobby.
             await Task.Delay(2000);
             Assert.False(away.IsVisible);
         }
@@ -249,6 +250,7 @@ public class LobbyJobTests
             window.ButtonWith("Back").Press();
             window.ButtonWith("Got it").Press();
             await Ui.Until(() => !overlay.IsVisible, "the message answered");
+            // A poll already under way when it was answered must not bring it back.
             await Task.Delay(1500);
             Assert.False(overlay.IsVisible);
             using var api = Api(server, token);

@@ -170,7 +170,7 @@ public class GameJobTests
         await table.MyTurn();
         table.Click(table.Option("Auto bear-off"));
         table.Click(table.Option("Fast"));
-        Assert.True(table.Option("Fast").Text().EndsWith("on"));
+        Assert.EndsWith("on", table.Option("Fast").Text());
         await table.Close();
 
         // A new window reads the preferences back from the server.

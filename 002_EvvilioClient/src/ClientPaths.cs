@@ -14,7 +14,7 @@ internal static class ClientPaths
     /// fallback. The path is made absolute once at type initialization, so later working-directory
     /// changes do not move it.
     /// </summary>
-    private static readonly string InstalledDataDirectory = Path.GetFullPath(
+    internal static readonly string InstalledDataDirectory = Path.GetFullPath(
         Environment.GetEnvironmentVariable("EVVILIO_DATA_DIR") ?? Environment.GetEnvironmentVariable("NINO65_DATA_DIR")
         ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evvilio"));

@@ -20,7 +20,7 @@ internal static class UpdateService
     private static readonly Version Current = Version.Parse(typeof(UpdateService).Assembly.GetName().Version!.ToString(3));
 
     // The launcher's data root (004_part/src/Program.cs), where it reads current.json and versions/.
-    private static readonly string DataRoot = Path.GetFullPath(Environment.GetEnvironmentVariable("EVVILIO_DATA_DIR") ?? Environment.GetEnvironmentVariable("NINO65_DATA_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evvilio"));
+    private static string DataRoot => ClientPaths.InstalledDataDirectory;
     private static string ForcedAttemptFile => Path.Combine(DataRoot, "forced-update.txt");
 
     /// <summary>Staging needs the launcher that started this process; test windows never update.</summary>

@@ -231,7 +231,7 @@ static partial class Stub
         return new
         {
             protocolVersion = 1, gameId = g.Id, roundId = g.RoundId, stateVersion = g.Version, serverNow = now, state = view,
-            phase = g.State.Finished ? "finished" : g.PausedAt is not null ? "paused" : g.Controller == seat ? "playing" : "opponent-thinking",
+            phase = g.State.Finished ? "finished" : g.PausedAt is not null ? "paused" : g.Controller == seat ? "playing" : "opponent-turn",
             allowedActions = actions,
             legalMoves = actions.Contains("move") ? BackgammonRules.LegalNextMoves(view).ToArray() : Array.Empty<Move>(),
             lastMove = View(g.LastMove, seat), moveCorrection = mine ? Correction(g, seat) : null,

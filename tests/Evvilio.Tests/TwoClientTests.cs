@@ -79,6 +79,7 @@ public class TwoClientTests
         await first.PlayTurn();
         // The other sees the same board from his side: mirrored, colours swapped.
         await Ui.Until(() => Enumerable.Range(1, 24).All(p => second.State.Points[25 - p] == -first.State.Points[p]), "the moves on the other board");
+        await Ui.Until(() => first.Game!.Get<TextBlock>("opponentTime").Text != "Game time 00:00", first.Name + "'s clock of the opponent's turn");
 
         // The second player doubles before his roll and the first takes it.
         await Ui.Until(() => second.Board!.Get<bool>("CanDouble"), second.Name + " able to double");

@@ -157,7 +157,7 @@ public sealed class BoardControl : Control
         var scale=TopLevel.GetTopLevel(this)?.RenderScaling??1;
         // Pixel size is floored and held at 1 or more, so a zero-size control still yields a valid
         // bitmap.
-        var bitmap=new RenderTargetBitmap(new PixelSize(Math.Max(1,(int)(Bounds.Width*scale)),Math.Max(1,(int)(Bounds.Height*scale))),new Vector(96*scale,96*scale));
+        using var bitmap=new RenderTargetBitmap(new PixelSize(Math.Max(1,(int)(Bounds.Width*scale)),Math.Max(1,(int)(Bounds.Height*scale))),new Vector(96*scale,96*scale));
         bitmap.Render(this);
         var path=System.IO.Path.Combine(LayoutFolder,$"layout-{DateTime.Now:yyyyMMdd-HHmmss}.png");
         bitmap.Save(path);return path;
@@ -502,7 +502,7 @@ public sealed class BoardControl : Control
         if(State.Die1==0)return false;
         if(State.RemainingDice.Count==0)return true;
         if(State.Die1!=State.Die2)return !State.RemainingDice.Contains(value);
-        return State.RemainingDice.Count<=index*2;
+        return State.RemainingDice.Count<=(1-index)*2;
     }
     /// <summary>
     /// Steps the face from final+5 back to final as travel drops to zero. The second die counts the

@@ -27,7 +27,7 @@ public sealed class DiceControl : Control
     private static void DrawEmpty(DrawingContext c, Rect r)
     {
         c.FillRectangle(new SolidColorBrush(Color.Parse("#31444B")), r, 8);
-        c.DrawRectangle(null, new Pen(new SolidColorBrush(Color.Parse("#789098"))), r, 8, 0);
+        c.DrawRectangle(null, new Pen(new SolidColorBrush(Color.Parse("#789098"))), r, 8, 8);
     }
     private static void DrawDie(DrawingContext c, Rect r, int value)
     {

@@ -470,6 +470,7 @@ public sealed partial class GameView:UserControl,IDisposable
     }
    if(disposed||session!=stateCursor.Session)return false;
    // When the command was confirmed elsewhere, the state already presented is taken as its result.
+   var received=snapshot;
    if(command?.Confirmed==true)snapshot=current;
    else if(snapshot!=null&&!AcceptSnapshot(snapshot,session))
     // A body the cursor has already moved past is a retransmit of a state
@@ -483,7 +484,7 @@ public sealed partial class GameView:UserControl,IDisposable
     // queued for retry.
     SuspendAutomation(session,expectedVersion);
     QueueAmbiguousRetry(path,body,requestId,session,expectedVersion);
-    LogClient("mutation_snapshot_unusable",new{path,expectedGame=gameId,expectedSession=session,receivedProtocol=snapshot?.ProtocolVersion,receivedVersion=snapshot?.StateVersion});
+    LogClient("mutation_snapshot_unusable",new{path,expectedGame=gameId,expectedSession=session,receivedProtocol=received?.ProtocolVersion,receivedVersion=received?.StateVersion});
     return false;
    }
    // Moves and undos within the same roll count towards the repeated undo warning.

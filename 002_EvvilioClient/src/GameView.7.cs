@@ -227,8 +227,8 @@ public sealed partial class GameView : UserControl, IDisposable
    PlayTimerBell();
    LogClient("turn_bell_played",new{threshold,sound=sound.IsChecked.GetValueOrDefault()});
   }
-  turnExpiryWarningShown=human&&current.TurnHardLimitSeconds==120&&remaining<=30;
-  if(turnExpiryWarningShown)SetStatus(T("התור שלך","Your turn"));
+  if(!turnExpiryWarningShown&&human&&current.TurnHardLimitSeconds==120&&remaining<=30)
+  {turnExpiryWarningShown=true;SetStatus(T("התור שלך","Your turn"));}
  }
  /// <summary>
  /// Repeated requests before the posted run are merged into one. The flag is cleared before the run

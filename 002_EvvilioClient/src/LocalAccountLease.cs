@@ -97,11 +97,20 @@ internal sealed class LocalAccountLease : IDisposable
         }
         catch (ArgumentException) { return false; }
         catch (InvalidOperationException) { return false; }
+        // A reused id held by another user's or a protected process refuses its start time; it is
+        // not this client either.
+        catch (System.ComponentModel.Win32Exception) { return false; }
     }
 
     private static void Lock(Mutex gate)
     {
-        try { if (!gate.WaitOne(TimeSpan.FromSeconds(5))) throw new TimeoutException("The local account lease is busy."); }
+        try
+        {
+            if (gate.WaitOne(TimeSpan.FromSeconds(5))) return;
+            // The handle is disposed here, since the timeout leaves the callers before their try.
+            gate.Dispose();
+            throw new TimeoutException("The local account lease is busy.");
+        }
         catch (AbandonedMutexException) { }
     }
 
@@ -156,7 +165,14 @@ internal sealed class LocalAccountLease : IDisposable
         start.ArgumentList.Add(actor);
         Process process = Process.Start(start) ?? throw new InvalidOperationException("Lease probe did not start.");
         using CancellationTokenSource deadline = new(TimeSpan.FromSeconds(10));
-        await process.WaitForExitAsync(deadline.Token);
+        try { await process.WaitForExitAsync(deadline.Token); }
+        catch (OperationCanceledException)
+        {
+            // A hung probe is ended and released before the timeout propagates.
+            process.Kill();
+            process.Dispose();
+            throw;
+        }
         return process;
     }
 

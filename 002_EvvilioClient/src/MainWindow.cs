@@ -193,11 +193,12 @@ namespace Evvilio.Client
         async Task ReturnFromAway()
         {
             if(!AwayOverlay.IsVisible) return;
-            // The directory and invitations are refreshed before the overlay is hidden, so the
-            // lobby never shows stale entries when the player returns.
-            await Task.WhenAll(RefreshDirectory(),PollInvitations());
+            // The overlay is hidden and the cancelled token source replaced first, since requests
+            // are suppressed while the overlay is visible; the refresh then replaces stale entries.
+            lobbyNetwork.Dispose();lobbyNetwork=new();
             AwayOverlay.IsVisible=false;
             LobbyRoot.IsEnabled=true;
+            await Task.WhenAll(RefreshDirectory(),PollInvitations());
             // Resetting recentlyInGame here lets the next idle check start counting from this
             // moment instead of skipping one more time.
             lastLobbyInput=Environment.TickCount64;recentlyInGame=false;

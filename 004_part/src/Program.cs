@@ -144,8 +144,10 @@ static async Task Run(string[] args)
             while (watch.Elapsed < TimeSpan.FromSeconds(20) && !child.HasExited)
             {
                 // Healthy only when the client writes back exactly this run's nonce into this
-                // run's file; a stale or foreign health file never matches.
-                if (File.Exists(health) && File.ReadAllText(health) == nonce) return true;
+                // run's file; a stale or foreign health file never matches. A file the client still
+                // holds locked is read again at the next poll.
+                try { if (File.Exists(health) && File.ReadAllText(health) == nonce) return true; }
+                catch (IOException) { }
                 await Task.Delay(100);
             }
             if (!child.HasExited)

@@ -73,6 +73,21 @@ public class ReleaseJobTests(PublishedReleases releases) : IClassFixture<Publish
         await run.Until(() => run.Clients() is [var client] && client == Path.Combine(releases.Install, "Evvilio.Client.exe"), "1.0.0 to run again");
         Assert.True(File.Exists(run.Installed("1.2.0")));
     }
+
+    [Fact]
+    public async Task A_health_file_still_locked_by_the_client_is_read_again_and_no_second_version_starts()
+    {
+        using var run = new ReleaseRun(releases, "1.0.0");
+        // A signed 1.2.0 whose client writes its health file under an exclusive lock held for a second.
+        releases.SignChanged("1.1.0", "1.2.0", run.Releases, folder => File.WriteAllText(Path.Combine(folder, "Evvilio.Client.exe"),
+            "#!/bin/sh\nflock \"$EVVILIO_LAUNCH_HEALTH_FILE\" -c 'printf %s \"$EVVILIO_LAUNCH_HEALTH_NONCE\" > \"$EVVILIO_LAUNCH_HEALTH_FILE\"; sleep 1'\nexec sleep 120\n"));
+        run.Require("1.2.0");
+        Assert.Equal(0, await run.Launch());
+        await run.Until(() => run.Clients("sleep").Length == 1 && run.Clients("Evvilio").Length == 0, "the restarted launcher to finish", 120);
+        Assert.Empty(run.Clients());
+        Assert.Equal(new ReleasePointer("1.2.0", "1.0.0"), run.Pointer());
+        Assert.False(File.Exists(run.Data("launcher-errors.log")));
+    }
 }
 
 /// <summary>1.0.0 (installed with its launcher) and 1.1.0, published once for the class.</summary>
@@ -171,8 +186,8 @@ public sealed class ReleaseRun : IDisposable
         return launcher.ExitCode;
     }
 
-    /// <summary>The executables of the client processes of this run's data folder.</summary>
-    public string[] Clients() => Processes().Select(process => process.Exe).Where(exe => Path.GetFileName(exe) == "Evvilio.Client.exe").ToArray();
+    /// <summary>The executables of the client processes (or of the named program) of this run's data folder.</summary>
+    public string[] Clients(string name = "Evvilio.Client.exe") => Processes().Select(process => process.Exe).Where(exe => Path.GetFileName(exe) == name).ToArray();
 
     IEnumerable<(int Id, string Exe)> Processes()
     {

@@ -35,7 +35,7 @@ static int Publish(string version, Dictionary<string, string> options)
     try
     {
         var client = Path.Combine(work, "client");
-        DotnetPublish(Path.Combine(root, "002_EvvilioClient", "Evvilio.Client.csproj"), version, client);
+        DotnetPublish(Path.Combine(root, "Evvilio.Client", "Evvilio.Client.csproj"), version, client);
         // The launcher and the release rule name the client Evvilio.Client.exe; the Linux apphost
         // has no extension and finds Evvilio.Client.dll by the name built into it.
         if (File.Exists(Path.Combine(client, "Evvilio.Client")) && !File.Exists(Path.Combine(client, "Evvilio.Client.exe")))
@@ -54,7 +54,7 @@ static int Publish(string version, Dictionary<string, string> options)
         var manifest = SignedRelease.Sign(unsigned, keyReader.ReadToEnd());
         // What the launcher and the client would refuse (no Evvilio.Client.exe, a base that is not
         // HTTPS, a key that does not match theirs) is refused here before anything is written.
-        SignedRelease.Verify(manifest, File.ReadAllText(Path.Combine(root, "004_part", "update-release-public-key.pem")));
+        SignedRelease.Verify(manifest, File.ReadAllText(Path.Combine(root, "Evvilio.Launcher", "update-release-public-key.pem")));
         // Default JsonSerializer naming, which is what the launcher's ReadManifest reads.
         var json = JsonSerializer.Serialize(manifest);
 
@@ -72,7 +72,7 @@ static int Publish(string version, Dictionary<string, string> options)
             // A launcher named Evvilio (not Evvilio.exe) runs the bundled build from its own
             // folder, so the client files and baseline.json sit beside it.
             var launcher = Path.Combine(work, "launcher");
-            DotnetPublish(Path.Combine(root, "004_part", "Evvilio.Launcher.csproj"), version, launcher);
+            DotnetPublish(Path.Combine(root, "Evvilio.Launcher", "Evvilio.Launcher.csproj"), version, launcher);
             CopyTree(launcher, install);
             CopyTree(client, install);
             File.WriteAllText(Path.Combine(install, "baseline.json"), json);

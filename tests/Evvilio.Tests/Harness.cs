@@ -153,7 +153,7 @@ public sealed class Display : IDisposable
 /// <summary>The built client run as a process with its own data folder.</summary>
 public static class ClientProcess
 {
-    public static string Executable => Repo.Output("002_EvvilioClient", "Evvilio.Client.dll");
+    public static string Executable => Repo.Output("Evvilio.Client", "Evvilio.Client.dll");
 
     public static async Task<(int ExitCode, string Output)> Run(IDictionary<string, string?> environment, params string[] args)
     {

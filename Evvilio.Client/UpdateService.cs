@@ -19,7 +19,7 @@ internal static class UpdateService
     private static readonly HttpClient Http = new();
     private static readonly Version Current = Version.Parse(typeof(UpdateService).Assembly.GetName().Version!.ToString(3));
 
-    // The launcher's data root (004_part/src/Program.cs), where it reads current.json and versions/.
+    // The launcher's data root (Evvilio.Launcher/Program.cs), where it reads current.json and versions/.
     private static string DataRoot => ClientPaths.InstalledDataDirectory;
     private static string ForcedAttemptFile => Path.Combine(DataRoot, "forced-update.txt");
 

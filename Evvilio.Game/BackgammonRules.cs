@@ -34,7 +34,7 @@ public static class BackgammonRules
             // on 22 and Red on 3.
             var entry = state.Turn == Side.White ? 25 - die : die;
             if (Open(state, entry, sign))
-                moves.Add(new Move(25, entry, die, Hit(state, entry, sign)));
+                moves.Add(new Move(Move.Bar, entry, die, Hit(state, entry, sign)));
             return moves;
         }
 
@@ -52,7 +52,7 @@ public static class BackgammonRules
             else if (CanBearOff(state, from, die))
             {
                 // To 0 marks bearing off for either side; a bear-off never hits.
-                moves.Add(new Move(from, 0, die, false));
+                moves.Add(new Move(from, Move.Off, die, false));
             }
         }
 
@@ -146,7 +146,7 @@ public static class BackgammonRules
     private static void ApplyUnchecked(GameState state, Move move)
     {
         var sign = (int)state.Turn;
-        if (move.From == 25)
+        if (move.From == Move.Bar)
         {
             if (sign == 1)
                 state.WhiteBar--;
@@ -158,7 +158,7 @@ public static class BackgammonRules
             state.Points[move.From] -= sign;
         }
 
-        if (move.To == 0)
+        if (move.To == Move.Off)
         {
             if (sign == 1)
                 state.WhiteOff++;

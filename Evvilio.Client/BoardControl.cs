@@ -19,7 +19,7 @@ public sealed class BoardControl : Control
     /// threads load each asset once.
     /// </summary>
     private static readonly Dictionary<string,Bitmap> SharedAssets=new(StringComparer.Ordinal);
-    private readonly Bitmap approvedPerspectiveBoard=Load("bg_board.jpg");
+    private readonly Bitmap perspectiveBoard=Load("bg_board.jpg");
     private readonly Bitmap flatBoard=Load("bearoff_board.png"), boardQuarter=Load("board_quarter.jpg"), boardQuarterH=Load("board_quarter_h.jpg"), boardQuarterV=Load("board_quarter_v.jpg"), boardQuarterHv=Load("board_quarter_hv.jpg"), flatCheckers=Load("checkers_sheet.png"), standingCheckers=Load("checkers_standing.png"), flatDice=Load("dice.png");
     /// <summary>
     /// Index order matches the switch in DrawDoublingCube (2→0 … 64→5).
@@ -291,7 +291,7 @@ public sealed class BoardControl : Control
         {
             // Bar picks (25) always belong to White, since only White's bar can be picked. Any
             // other pick takes its colour from the sign of its point.
-            var side=selected==25?Side.White:State.Points[selected]>0?Side.White:Side.Red;
+            var side=selected==Move.Bar?Side.White:State.Points[selected]>0?Side.White:Side.Red;
             DrawImageChecker(c,side,new Point(pointer.X,pointer.Y),d.Width*Layout.CheckerRadius);
         }
         if(moveAnimating)
@@ -305,14 +305,14 @@ public sealed class BoardControl : Control
         bool top=point>=13;int slot=top?24-point:point-1;var centers=PointLayerPositions(Reversed?11-slot:slot,top).Take(Math.Min(count,12)).ToArray();
         for(int index=0;index<centers.Length;index++)
         {
-            bool pickedTopChecker=index==centers.Length-1;
+            bool topmost=index==centers.Length-1;
             // The top checker is hidden while it is dragged or animated, because it is drawn at
             // the pointer instead.
-            if(pickedTopChecker && ((dragging&&dragActivated&&selected==point)||(moveAnimating&&animatedFrom==point)))continue;
+            if(topmost && ((dragging&&dragActivated&&selected==point)||(moveAnimating&&animatedFrom==point)))continue;
             var p=At(d,centers[index].X,centers[index].Y);
             var radius=d.Width*Layout.CheckerRadius;
-            DrawImageChecker(c,visible.Points[point]>0?Side.White:Side.Red,p,radius,count>12&&pickedTopChecker?count:null);
-            if(pickedTopChecker)DrawPressedChecker(c,p,radius,point);
+            DrawImageChecker(c,visible.Points[point]>0?Side.White:Side.Red,p,radius,count>12&&topmost?count:null);
+            if(topmost)DrawPressedChecker(c,p,radius,point);
         }
     }
     private void DrawImageBar(DrawingContext c,Rect d,GameState visible)
@@ -326,14 +326,14 @@ public sealed class BoardControl : Control
         var centers=BarLayerPositions(top).Take(Math.Min(count,6)).ToArray();
         for(int index=0;index<centers.Length;index++)
         {
-            bool pickedTopChecker=index==centers.Length-1;
+            bool topmost=index==centers.Length-1;
             // Only the side to move can have its bar checker lifted. The other side's bar always
             // draws in full.
-            if(pickedTopChecker && side==State.Turn && ((dragging&&dragActivated&&selected==25)||(moveAnimating&&animatedFrom==25)))continue;
+            if(topmost && side==State.Turn && ((dragging&&dragActivated&&selected==Move.Bar)||(moveAnimating&&animatedFrom==Move.Bar)))continue;
             var p=At(d,centers[index].X,centers[index].Y);
             var radius=d.Width*Layout.BarRadius;
-            DrawImageChecker(c,side,p,radius,count>6&&pickedTopChecker?count:null);
-            if(pickedTopChecker && side==Side.White)DrawPressedChecker(c,p,radius,25);
+            DrawImageChecker(c,side,p,radius,count>6&&topmost?count:null);
+            if(topmost && side==Side.White)DrawPressedChecker(c,p,radius,Move.Bar);
         }
     }
     private void DrawPressedChecker(DrawingContext context,Point center,double radius,int point)
@@ -394,8 +394,8 @@ public sealed class BoardControl : Control
     }
     private Point LocationCenter(Rect d,GameState state,int location,Side side,bool source)
     {
-        if(location==25){bool t=side==Side.Red;int barCount=side==Side.Red?state.RedBar:state.WhiteBar;var p=BarLayerPositions(t).Take(Math.Max(1,Math.Min(barCount,6))).Last();return At(d,p.X,p.Y);}
-        if(location==0)return At(d,Reversed?Layout.OffRightX:Layout.OffLeftX,side==Side.White?Layout.OffBottom-Math.Max(0,state.WhiteOff-1)*Layout.OffStep:Layout.OffTop+Math.Max(0,state.RedOff-1)*Layout.OffStep);
+        if(location==Move.Bar){int barCount=side==Side.Red?state.RedBar:state.WhiteBar;var p=BarLayerPositions(side==Side.Red).Take(Math.Max(1,Math.Min(barCount,6))).Last();return At(d,p.X,p.Y);}
+        if(location==Move.Off)return At(d,Reversed?Layout.OffRightX:Layout.OffLeftX,side==Side.White?Layout.OffBottom-Math.Max(0,state.WhiteOff-1)*Layout.OffStep:Layout.OffTop+Math.Max(0,state.RedOff-1)*Layout.OffStep);
         bool top=location>=13;int slot=top?24-location:location-1;if(Reversed)slot=11-slot;int count=Math.Abs(state.Points[location]);if(source)count=Math.Max(1,count);
         var stack=PointLayerPositions(slot,top).Take(Math.Max(1,Math.Min(count,12))).ToArray();
         return At(d,stack[^1].X,stack[^1].Y);
@@ -442,16 +442,16 @@ public sealed class BoardControl : Control
     {
         // Analysis arrows use fixed anchors: the mid-height bar, fixed tray heights, and 30%/70%
         // height on points. The ends therefore do not depend on stack height.
-        if(location==25)return At(d,Layout.BarX,.5);
-        if(location==0)return At(d,Reversed?Layout.OffRightX:Layout.OffLeftX,side==Side.White?.76:.24);
+        if(location==Move.Bar)return At(d,Layout.BarX,.5);
+        if(location==Move.Off)return At(d,Reversed?Layout.OffRightX:Layout.OffLeftX,side==Side.White?.76:.24);
         bool top=location>=13;int slot=top?24-location:location-1;if(Reversed)slot=11-slot;
         var p=PointLayerPositions(slot,top).First();
         return At(d,p.X,top?.30:.70);
     }
     private void DrawImageOff(DrawingContext c,Rect d,int count,Side side)
     {
-        var right=Reversed;bool top=side==Side.Red;
-        for(int i=0;i<count;i++)DrawStandingChecker(c,side,new Point(d.X+d.Width*(right?Layout.OffRightX:Layout.OffLeftX),d.Y+d.Height*(top?Layout.OffTop+i*Layout.OffStep:Layout.OffBottom-i*Layout.OffStep)),d.Width*Layout.OffWidth,d.Width*Layout.OffHeight);
+        bool top=side==Side.Red;
+        for(int i=0;i<count;i++)DrawStandingChecker(c,side,new Point(d.X+d.Width*(Reversed?Layout.OffRightX:Layout.OffLeftX),d.Y+d.Height*(top?Layout.OffTop+i*Layout.OffStep:Layout.OffBottom-i*Layout.OffStep)),d.Width*Layout.OffWidth,d.Width*Layout.OffHeight);
     }
     private void DrawSharedOffTrayDivider(DrawingContext c,Rect d)
     {
@@ -827,8 +827,8 @@ public sealed class BoardControl : Control
     private static double SlotX(int slot,Rect inner,double pw,double bar)=>inner.X+(slot<6?slot*pw:6*pw+bar+(slot-6)*pw);
     private void DrawTarget(DrawingContext c,int point,Rect inner,double pw,double bar)
     {
-        if(point==0)return;Point p;
-        if(point==25)p=inner.Center;
+        if(point==Move.Off)return;Point p;
+        if(point==Move.Bar)p=inner.Center;
         else{bool top=point>=13;int slot=top?24-point:point-1;if(Reversed)slot=11-slot;p=new Point(SlotX(slot,inner,pw,bar)+pw/2,top?inner.Y+inner.Height*.34:inner.Bottom-inner.Height*.34);}
         p=Project(p);
         c.DrawEllipse(new SolidColorBrush(Color.FromArgb(165,238,190,72)),null,p,9,7);
@@ -939,10 +939,10 @@ public sealed class BoardControl : Control
         double nx=(screen.X-image.X)/image.Width;
         double ny=(screen.Y-image.Y)/image.Height;
         if(nx<0||nx>1||ny<0||ny>1)return -1;
-        if(nx<.13||nx>.87)return 0;
+        if(nx<.13||nx>.87)return Move.Off;
         // The bar test comes before the nearest-point search, so a spot just next to the bar can
         // never resolve to the point beside it.
-        if(Math.Abs(nx-Layout.BarX)<.035)return 25;
+        if(Math.Abs(nx-Layout.BarX)<.035)return Move.Bar;
         int best=Enumerable.Range(0,12).OrderBy(i=>Math.Abs(Layout.PointXs[i]-nx)).First();
         if(Math.Abs(Layout.PointXs[best]-nx)>.045)return -1;
         int slot=Reversed?11-best:best;
@@ -955,16 +955,16 @@ public sealed class BoardControl : Control
         // overlapping gestures.
         if(AnalysisMode||capturedPointer is not null)return;
         var screen=e.GetPosition(this);
-        var pointer=e.GetCurrentPoint(this).Properties;
+        var properties=e.GetCurrentPoint(this).Properties;
         if(State.Finished)
         {
             e.Handled=true;
             return;
         }
         // A right click is a shortcut for Undo, not a tap to cancel.
-        if(e.Pointer.Type==PointerType.Mouse&&!pointer.IsLeftButtonPressed)
+        if(e.Pointer.Type==PointerType.Mouse&&!properties.IsLeftButtonPressed)
         {
-            if(pointer.IsRightButtonPressed&&!IsBusy&&CanUndo&&UndoRequested is not null)
+            if(properties.IsRightButtonPressed&&!IsBusy&&CanUndo&&UndoRequested is not null)
             {
                 e.Handled=true;
                 await UndoRequested();
@@ -1162,7 +1162,7 @@ public sealed class BoardControl : Control
         {
             // Bear-off taps (To==0) get no preview. Drags always preview, even a drag onto the off
             // tray.
-            if(drag || intent.Moves[0].To!=0)
+            if(drag || intent.Moves[0].To!=Move.Off)
             {
                 // Immediate visual validation, without giving this snapshot authority.
                 // A rejected projection must never corrupt the authoritative state.
@@ -1219,7 +1219,7 @@ public sealed class BoardControl : Control
     /// <summary>
     /// Only White's checkers can be picked: positive point counts, or White's bar for location 25.
     /// </summary>
-    private static bool OwnsChecker(GameState position,int point)=>point==25?position.WhiteBar>0:point is>=1 and<=24 && position.Points[point]>0;
+    private static bool OwnsChecker(GameState position,int point)=>point==Move.Bar?position.WhiteBar>0:point is>=1 and<=24 && position.Points[point]>0;
     private int HitChecker(Point screen)
     {
         var image=ImageDestination(flatBoard);
@@ -1249,7 +1249,7 @@ public sealed class BoardControl : Control
         }
         // Only White's bar is checked. Red's bar stack is drawn on the top side and can never be
         // picked.
-        if(position.WhiteBar>0)Consider(25,BarLayerPositions(false),Math.Min(position.WhiteBar,6),Layout.BarRadius);
+        if(position.WhiteBar>0)Consider(Move.Bar,BarLayerPositions(false),Math.Min(position.WhiteBar,6),Layout.BarRadius);
         return hit;
     }
     private CheckerMoveIntent? ResolveTap(int from)
@@ -1294,7 +1294,7 @@ public sealed class BoardControl : Control
                 projection.Points[original.To]=-1;
                 projection.RedBar--;
             }
-            if(original.From==25)projection.WhiteBar++;
+            if(original.From==Move.Bar)projection.WhiteBar++;
             else projection.Points[original.From]++;
             projection.RemainingDice.Add(original.Die);
         }
@@ -1311,8 +1311,8 @@ public sealed class BoardControl : Control
     /// </summary>
     internal static async Task CheckerInputRegression()
     {
-        const double size=920,height=600;
-        var board=new BoardControl();board.Measure(new Size(size,height));board.Arrange(new Rect(0,0,size,height));
+        const double width=920,height=600;
+        var board=new BoardControl();board.Measure(new Size(width,height));board.Arrange(new Rect(0,0,width,height));
         var image=board.ImageDestination(board.flatBoard);
         var submitted=new List<CheckerMoveIntent>();
         var gate=new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

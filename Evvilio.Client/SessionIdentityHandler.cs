@@ -28,29 +28,29 @@ internal sealed class SessionIdentityHandler : DelegatingHandler
         // Token sources in priority order: development window, then the two environment variables,
         // then device sign-in, the cached file, the loopback bootstrap file and finally a server
         // bootstrap.
-        var explicitToken = DevelopmentWindow.Token ??
+        var token = DevelopmentWindow.Token ??
                             Environment.GetEnvironmentVariable("EVVILIO_SESSION_TOKEN") ??
                             Environment.GetEnvironmentVariable("NINO65_SESSION_TOKEN");
         // Device sign-in and the cached remote token apply only to HTTPS destinations.
-        if (string.IsNullOrWhiteSpace(explicitToken) && destination.Scheme == Uri.UriSchemeHttps)
+        if (string.IsNullOrWhiteSpace(token) && destination.Scheme == Uri.UriSchemeHttps)
         {
-            explicitToken = DeviceSignIn.Token;
+            token = DeviceSignIn.Token;
             // When an account is required but no one has signed in, only /api/players goes out,
             // with no Authorization header; every other call gets a local 401 without reaching the
             // server.
-            if (explicitToken is null && DeviceSignIn.RequiresAccount)
+            if (token is null && DeviceSignIn.RequiresAccount)
             {
                 return destination.AbsolutePath == "/api/players"
                     ? await base.SendAsync(request, cancellationToken)
                     : new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized);
             }
             var tokenPath = Path.Combine(ClientPaths.DataDirectory, "remote-session-token.txt");
-            if (explicitToken is null && File.Exists(tokenPath)) explicitToken = File.ReadAllText(tokenPath).Trim();
+            if (token is null && File.Exists(tokenPath)) token = File.ReadAllText(tokenPath).Trim();
         }
 
         // A local server writes its bootstrap file under the data directory; the "Token" key is
         // matched case-insensitively and the last match wins.
-        if (string.IsNullOrWhiteSpace(explicitToken) && destination.IsLoopback)
+        if (string.IsNullOrWhiteSpace(token) && destination.IsLoopback)
         {
             var generatedBootstrap = Path.Combine(ClientPaths.DataDirectory, "auth", "local-bootstrap.json");
             if (File.Exists(generatedBootstrap))
@@ -58,17 +58,17 @@ internal sealed class SessionIdentityHandler : DelegatingHandler
                 using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(generatedBootstrap));
                 foreach (var property in document.RootElement.EnumerateObject()
                     .Where(property => property.Name.Equals("Token", StringComparison.OrdinalIgnoreCase)))
-                    explicitToken = property.Value.GetString();
+                    token = property.Value.GetString();
             }
         }
 
         // Falls back to asking the server for a session token only when every local source came up
         // empty.
-        if (string.IsNullOrWhiteSpace(explicitToken) && destination.Scheme == Uri.UriSchemeHttps)
-            explicitToken = await Bootstrap(destination, cancellationToken);
+        if (string.IsNullOrWhiteSpace(token) && destination.Scheme == Uri.UriSchemeHttps)
+            token = await Bootstrap(destination, cancellationToken);
 
-        if (!string.IsNullOrWhiteSpace(explicitToken))
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", explicitToken);
+        if (!string.IsNullOrWhiteSpace(token))
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
         // A caller-supplied request id is kept, so only POSTs lacking one get a fresh id.
         if (request.Method == HttpMethod.Post && !request.Headers.Contains("X-Nino65-Request-Id"))

@@ -8,25 +8,25 @@ internal static class SoundAssets
     /// </summary>
     public static byte[] FirstDiceClatter(byte[] wave)
     {
-        using var reader = new MemoryStream(wave, false);
-        using var input = new BinaryReader(reader, System.Text.Encoding.ASCII, true);
+        using var stream = new MemoryStream(wave, false);
+        using var input = new BinaryReader(stream, System.Text.Encoding.ASCII, true);
         if (new string(input.ReadChars(4)) != "RIFF") throw new InvalidDataException("Missing RIFF header.");
         input.ReadInt32();
         if (new string(input.ReadChars(4)) != "WAVE") throw new InvalidDataException("Missing WAVE header.");
         byte[]? format = null, data = null;
         // Walks chunks by id and size; unknown chunks are skipped, and a repeated fmt or data
         // chunk replaces the earlier one.
-        while (reader.Position + 8 <= reader.Length)
+        while (stream.Position + 8 <= stream.Length)
         {
             var id = new string(input.ReadChars(4));
             var size = input.ReadInt32();
-            if (size < 0 || reader.Position + size > reader.Length)
+            if (size < 0 || stream.Position + size > stream.Length)
                 throw new InvalidDataException("Invalid WAVE chunk.");
             var bytes = input.ReadBytes(size);
             if (id == "fmt ") format = bytes;
             if (id == "data") data = bytes;
             // RIFF pads odd-sized chunks to an even length, so the pad byte is skipped.
-            if ((size & 1) == 1 && reader.Position < reader.Length) reader.Position++;
+            if ((size & 1) == 1 && stream.Position < stream.Length) stream.Position++;
         }
         if (format is null || format.Length < 16 || data is null || BitConverter.ToInt16(format, 0) != 1)
             throw new InvalidDataException("PCM WAVE is required.");

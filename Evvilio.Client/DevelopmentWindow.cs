@@ -33,23 +33,23 @@ internal static class DevelopmentWindow
     internal static bool TryParsePair(string[] args, out Pair? pair)
     {
         pair = null;
-        int argument = Array.IndexOf(args, "--development-pair");
-        if (argument < 0)
+        int flagIndex = Array.IndexOf(args, "--development-pair");
+        if (flagIndex < 0)
         {
             return true;
         }
 
         // The id and side must both follow the flag, so it needs two more arguments; an all-zero
         // id is rejected.
-        if (argument + 2 >= args.Length ||
-            !Guid.TryParseExact(args[argument + 1], "N", out Guid id) ||
+        if (flagIndex + 2 >= args.Length ||
+            !Guid.TryParseExact(args[flagIndex + 1], "N", out Guid id) ||
             id == Guid.Empty ||
-            args[argument + 2] is not ("1" or "2"))
+            args[flagIndex + 2] is not ("1" or "2"))
         {
             return false;
         }
 
-        pair = new Pair(id, args[argument + 2] == "1" ? 1 : 2);
+        pair = new Pair(id, args[flagIndex + 2] == "1" ? 1 : 2);
         return true;
     }
 
@@ -101,7 +101,7 @@ internal static class DevelopmentWindow
     }
 
     /// <summary>Hides the test-pair button; a later profile with development access shows it again.</summary>
-    internal static void Remove(Button button) => button.IsVisible = false;
+    internal static void Hide(Button button) => button.IsVisible = false;
 
     internal static void LaunchPair()
     {
@@ -111,7 +111,7 @@ internal static class DevelopmentWindow
         Launch(id, "2");
     }
 
-    private static void Launch(string pair, string side)
+    private static void Launch(string pairId, string side)
     {
         string executable = Environment.ProcessPath ??
             throw new InvalidOperationException("The game executable is unavailable.");
@@ -122,7 +122,7 @@ internal static class DevelopmentWindow
         };
         start.ArgumentList.Add(Argument);
         start.ArgumentList.Add("--development-pair");
-        start.ArgumentList.Add(pair);
+        start.ArgumentList.Add(pairId);
         start.ArgumentList.Add(side);
         // These variables are removed so the child windows skip the launcher's health check and
         // resume.

@@ -71,7 +71,7 @@ public sealed partial class GameView : UserControl, IDisposable
   var swatch=new Ellipse{Width=13,Height=13,Fill=new SolidColorBrush(Color.Parse(color)),VerticalAlignment=VerticalAlignment.Center};
   var text=new TextBlock{Text=label+":",Foreground=Brushes.White,FontSize=16,VerticalAlignment=VerticalAlignment.Center};
   var notationText=new TextBlock{Text=notation,FlowDirection=FlowDirection.LeftToRight,TextAlignment=TextAlignment.Left,Foreground=Brushes.White,FontSize=16,FontWeight=FontWeight.SemiBold,VerticalAlignment=VerticalAlignment.Center};
-  return new StackPanel{Orientation=Orientation.Horizontal,FlowDirection=he?FlowDirection.RightToLeft:FlowDirection.LeftToRight,Spacing=8,Children={swatch,text,notationText}};
+  return new StackPanel{Orientation=Orientation.Horizontal,FlowDirection=rightToLeft?FlowDirection.RightToLeft:FlowDirection.LeftToRight,Spacing=8,Children={swatch,text,notationText}};
  }
  private string AnalysisSummary(GameAnalysis value)
  {

@@ -63,7 +63,7 @@ public sealed partial class GameView : UserControl, IDisposable
             "board_input",
             new { gameId, detail, summary = StateSummary() });
         this.languageCode = languageCode;
-        he = UiText.IsRtl(languageCode);
+        rightToLeft = UiText.IsRtl(languageCode);
         (diceSoundData, diceSound) = LoadSound("dice-on-wood.wav");
         (checkerSoundData, checkerSound) = LoadSound("checker-place.wav");
         (hitSoundData, hitSound) = LoadSound("checker-hit.wav");
@@ -73,7 +73,7 @@ public sealed partial class GameView : UserControl, IDisposable
         (decisionSoundData, decisionSound) = LoadSound("decision-on-wood.wav");
         (turnBellSoundData, turnBellSound) = LoadSound("hotel-desk-bell.wav");
         Background = new SolidColorBrush(Color.Parse("#07131B"));
-        FlowDirection = he ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         // The board always draws left to right, even when the surrounding view is mirrored for a
         // right-to-left language. Point geometry and layout snapshots therefore stay the same in
         // both languages.
@@ -119,10 +119,9 @@ public sealed partial class GameView : UserControl, IDisposable
         nextGame.Classes.Add("continueAction");
         summaryLobby.Classes.Add("dismissAction");
         closeDoubleNotice.Classes.Add("dismissAction");
-        var closeStrength = closeDoubleNotice;
         // The three double-offer buttons start hidden and are only shown while an offer or its
         // result is on screen.
-        declineDouble.IsVisible = acceptDouble.IsVisible = closeStrength.IsVisible = false;
+        declineDouble.IsVisible = acceptDouble.IsVisible = closeDoubleNotice.IsVisible = false;
         roll.Click += async (_, _) => await RollDice();
         cube.Click += async (_, _) => await RequestDouble();
         resign.Click += (_, _) => RequestResignation();
@@ -142,8 +141,7 @@ public sealed partial class GameView : UserControl, IDisposable
                     current.State.TargetPoints);
         };
         summaryLobby.Click += ReturnFromSummary;
-        var closeResult = nextGame;
-        summaryLobby.IsVisible = closeResult.IsVisible = false;
+        summaryLobby.IsVisible = nextGame.IsVisible = false;
         acceptDouble.Click += async (_, _) => await RespondToOffer(true);
         declineDouble.Click += async (_, _) => await RespondToOffer(false);
         closeDoubleNotice.Click += (_, _) => doubleResultDismissed?.TrySetResult(true);

@@ -46,8 +46,8 @@ public sealed partial class GameView : UserControl, IDisposable
 		button.Foreground = Brushes.White;
 		// The same label is built in the handler and right after it, so the button shows its state
 		// before the first toggle.
-		button.IsCheckedChanged += (_, _) => button.Content = WhiteLabel((button.IsChecked ?? false) ? $"{T(label, label)} {T("פעיל", "on")}" : $"{T(label, label)} {T("כבוי", "off")}");
-		button.Content = WhiteLabel((button.IsChecked ?? false) ? $"{T(label, label)} {T("פעיל", "on")}" : $"{T(label, label)} {T("כבוי", "off")}");
+		button.IsCheckedChanged += (_, _) => button.Content = WhiteLabel((button.IsChecked ?? false) ? $"{label} {T("פעיל", "on")}" : $"{label} {T("כבוי", "off")}");
+		button.Content = WhiteLabel((button.IsChecked ?? false) ? $"{label} {T("פעיל", "on")}" : $"{label} {T("כבוי", "off")}");
 	}
 
 	Control InlineActionContent(Control first, Control second)

@@ -48,7 +48,7 @@ public sealed partial class GameView : UserControl, IDisposable
                 var previous = current.State.Clone();
                 // Only moves that end on point 0 and were not dropped by hand are animated here; a
                 // dropped checker is already in place on the board.
-                bool screenMove = !isDrop && move.To == 0;
+                bool animateBearOff = !isDrop && move.To == Game.Move.Off;
                 deferSummary = true;
                 // A committed move is passed only for a single fresh move; split or replacement
                 // moves get none.
@@ -63,7 +63,7 @@ public sealed partial class GameView : UserControl, IDisposable
                 // Cloned after the post so the animation compares the board before and after the
                 // server applied the move.
                 var next = current.State.Clone();
-                if (screenMove)
+                if (animateBearOff)
                     await board.AnimateMove(previous, next, move, MoveDelay(move));
                 PlayMoveSound(previous, move, current.StateVersion);
                 if (next.Finished)

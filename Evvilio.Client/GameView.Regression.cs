@@ -108,7 +108,7 @@ public sealed partial class GameView : UserControl, IDisposable
             return !view!.board.DiceAnimating && view.board.State!.Turn == Side.White && view.board.State.Die1 == 3 && view.board.State.Die2 == 1;
         }
 
-        public bool BlackDiceAnimating()
+        public bool RedDiceAnimating()
         {
             return view!.board.DiceAnimating && view.board.AnimationDiceSide == Side.Red;
         }
@@ -415,7 +415,7 @@ public sealed partial class GameView : UserControl, IDisposable
             // The header keeps left to right inside a mirrored view, so on screen the opponent's card
             // stays on the left in every language: in the view's own coordinates the order flips for
             // a right-to-left language.
-            Require(header.FrameLeft(client.opponentHeaderCard!) < header.FrameLeft(client.humanHeaderCard!) != client.he, $"the player cards changed sides in {language}");
+            Require(header.FrameLeft(client.opponentHeaderCard!) < header.FrameLeft(client.humanHeaderCard!) != client.rightToLeft, $"the player cards changed sides in {language}");
         }
         passed.Add("header-rank");
 
@@ -516,7 +516,7 @@ public sealed partial class GameView : UserControl, IDisposable
             next.RollId = rolls.opponentRollId;
             next.PresentationEvents = [new PresentationEvent { StateVersion = 2, Kind = "roll", Before = red, After = rolled.Clone(), RollId = rolls.opponentRollId }];
             wire.Current = next;
-            await WaitUntil(() => rolls.OpponentRollAnimating() && rolls.BlackDiceAnimating(), wait);
+            await WaitUntil(() => rolls.OpponentRollAnimating() && rolls.RedDiceAnimating(), wait);
             // The opponent moves and hands over; the player's 6-6 cannot enter from the bar, so
             // the view passes the turn back by itself.
             var moved = rolled.Clone();
@@ -568,7 +568,7 @@ public sealed partial class GameView : UserControl, IDisposable
             await WaitUntil(bearOff.DiceShown);
             foreach (var die in new[] { 3, 1 })
             {
-                var move = client.current!.LegalMoves.First(legal => legal.To == 0 && legal.Die == die);
+                var move = client.current!.LegalMoves.First(legal => legal.To == Game.Move.Off && legal.Die == die);
                 Require(await client.SubmitCheckerIntent(new CheckerMoveIntent([move], true)), $"bearing off with the {die} failed");
             }
             Require(bearOff.MostlyBorneOff(), "the dropped checkers were not borne off");
@@ -743,7 +743,7 @@ public sealed partial class GameView : UserControl, IDisposable
                     // A capability counts only when it is literally JSON true. A missing property,
                     // false, a string or null all leave it off.
                     preferences.CanUseDevelopment = response.TryGetProperty("canUseDevelopment", out var development) && development.ValueKind == JsonValueKind.True;
-                    preferences.CanAutoPlayDevelopment = response.TryGetProperty("canAutoPlayDevelopment", out var autoPlay) && autoPlay.ValueKind == JsonValueKind.True;
+                    preferences.CanAutoPlayDevelopment = response.TryGetProperty(DevelopmentWindow.Capability, out var autoPlay) && autoPlay.ValueKind == JsonValueKind.True;
                 }
                 else
                 {
@@ -813,7 +813,7 @@ public sealed partial class GameView : UserControl, IDisposable
             {
                 // A destination of 0 is a bear-off move, and the first one in the legal list is
                 // taken. When none is left, the loop ends.
-                var move = current.LegalMoves.FirstOrDefault(m => m.To == 0);
+                var move = current.LegalMoves.FirstOrDefault(m => m.To == Game.Move.Off);
                 if (move is null)
                     break;
                 // The position is cloned before posting because a successful Post replaces the

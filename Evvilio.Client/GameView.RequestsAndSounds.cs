@@ -242,8 +242,8 @@ public sealed partial class GameView:UserControl,IDisposable
  /// 585 ms otherwise.
  /// </summary>
  private int MoveDelay(Move move)=>fastAnimations.IsChecked==true
-  ? move.To==0 ? 110 : move.From==25 ? 210 : 180
-  : move.To==0 ? 558 : move.From==25 ? 675 : 585;
+  ? move.To==Game.Move.Off ? 110 : move.From==Game.Move.Bar ? 210 : 180
+  : move.To==Game.Move.Off ? 558 : move.From==Game.Move.Bar ? 675 : 585;
 
  /// <summary>The committed position rests on the board for a short pause,
  /// so the player sees the final board plainly.</summary>
@@ -310,11 +310,11 @@ public sealed partial class GameView:UserControl,IDisposable
   {
    kind="hit";player=hitSound;
   }
-  else if(move.From==25)
+  else if(move.From==Game.Move.Bar)
   {
    kind="enter";player=enterSound;
   }
-  else if(move.To==0)
+  else if(move.To==Game.Move.Off)
   {
    kind="bear-off";player=bearOffSound;
   }
@@ -401,29 +401,29 @@ public sealed partial class GameView:UserControl,IDisposable
   // A queued retry reuses the request id it recorded.
   var requestId=retry?.Id??Guid.NewGuid().ToString("N");
   // Game commands carry the game identity and the expected version.
-  var outstandingCommandPath=game is not null&&path.StartsWith("api/session-game/commands/",StringComparison.Ordinal);
+  var isGameCommand=game is not null&&path.StartsWith("api/session-game/commands/",StringComparison.Ordinal);
   var responseWait=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
   try
   {
   // Only game commands with a known version become the pending command, which lets the watchdog
   // and state updates confirm them.
-  var command=outstandingCommandPath&&expectedVersion is not null
+  var command=isGameCommand&&expectedVersion is not null
    ?new PendingCommand(requestId,game!,session,expectedVersion.Value,responseWait)
    :null;pendingCommand=command;requestsInFlight++;board.IsBusy=true;board.InvalidateVisual();
   LogClient("request",new{path,body,gameId,state=StateSummary()});
   try
   {
    using var request=new HttpRequestMessage(HttpMethod.Post,
-    outstandingCommandPath?$"{path}?afterVersion={presentationVersion}":path);
+    isGameCommand?$"{path}?afterVersion={presentationVersion}":path);
    request.Headers.TryAddWithoutValidation("X-Nino65-Request-Id",requestId);
    if(automatedTest)
-    request.Headers.TryAddWithoutValidation("X-Evvilio-Development-Autoplay","1");
+    request.Headers.TryAddWithoutValidation(DevelopmentWindow.AutomatedPlayHeader,"1");
    request.Headers.TryAddWithoutValidation("X-Nino65-Compact-Snapshot","1");
    // The last acknowledged profile revision.
    request.Headers.TryAddWithoutValidation("X-Evvilio-Profile-Revision",
-    outstandingCommandPath?current?.ProfileRevision??"none":"none");
+    isGameCommand?current?.ProfileRevision??"none":"none");
    if(body is not null)request.Content=JsonContent.Create(body);
-   if(outstandingCommandPath)
+   if(isGameCommand)
    {
     request.Headers.TryAddWithoutValidation("X-Nino65-Game-Id",game!);
     request.Headers.TryAddWithoutValidation("X-Nino65-Expected-Version",expectedVersion?.ToString());

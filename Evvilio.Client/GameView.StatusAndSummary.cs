@@ -165,11 +165,11 @@ public sealed partial class GameView : UserControl, IDisposable
             Dispatcher.UIThread.Post(FlushBoardTaps);
         // When a rating refill player is set on a finished game, the ratings in the header are
         // hidden and the summary shows the refill note instead.
-        bool summaryRanks = current.State.Finished && current.RatingRefillPlayerId != null;
+        bool ratingRefillApplies = current.State.Finished && current.RatingRefillPlayerId != null;
         UpdatePlayerIdentity(human, humanRank, humanAvatar,
-            current.Human, !summaryRanks);
+            current.Human, !ratingRefillApplies);
         UpdatePlayerIdentity(opponent, opponentRank, opponentAvatar,
-            current.Opponent, !summaryRanks);
+            current.Opponent, !ratingRefillApplies);
         // Pip count: each checker contributes its distance to bear off, and a checker on the bar
         // counts as 25. White's distance is the point number; Red's is 25 minus the point.
         int whitePips = current.State.WhiteBar * 25;
@@ -368,7 +368,7 @@ public sealed partial class GameView : UserControl, IDisposable
                 current.Human.Avatar, current.Human.Portrait);
             AvatarPortrait.Show(resultOpponentAvatar,
                 current.Opponent.Avatar, current.Opponent.Portrait);
-            if (summaryRanks)
+            if (ratingRefillApplies)
             {
                 resultStats.Text += "\n" +
                     (current.RatingRefillPlayerId == current.Human.Id
@@ -380,9 +380,9 @@ public sealed partial class GameView : UserControl, IDisposable
             summaryLobby.IsEnabled = true;
             // When a rating refill applies, the next game is unavailable. Otherwise it depends on
             // the series decision, the next-round action and the rematch window.
-            nextGame.IsVisible = !summaryRanks && (!current.SeriesDecisionPending ||
+            nextGame.IsVisible = !ratingRefillApplies && (!current.SeriesDecisionPending ||
                 HasAction("next-round") || current.WaitingForNextRound);
-            nextGame.IsEnabled = !summaryRanks && (HasAction("next-round") ||
+            nextGame.IsEnabled = !ratingRefillApplies && (HasAction("next-round") ||
                 (!current.SeriesDecisionPending && current.CanRequestRematch &&
                     !RematchExpired));
             nextGame.Content = WhiteLabel(current.WaitingForNextRound
@@ -423,7 +423,7 @@ public sealed partial class GameView : UserControl, IDisposable
         int finalRating = current?.RatingRefillPlayerId == player.Id && player.PreviousRating is int previous
             ? previous - points : player.Rating;
         string ratingChange = player.PreviousRating is int beforeRating
-            ? he ? $"{beforeRating} ← {finalRating}" : $"{beforeRating} → {finalRating}"
+            ? rightToLeft ? $"{beforeRating} ← {finalRating}" : $"{beforeRating} → {finalRating}"
             : player.Rating.ToString(CultureInfo.InvariantCulture);
         // The LRI and PDI marks (U+2066 and U+2069) isolate the numbers so the bidi algorithm
         // doesn't reorder them inside Hebrew text.

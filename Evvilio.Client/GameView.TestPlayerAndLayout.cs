@@ -475,19 +475,19 @@ public sealed partial class GameView : UserControl, IDisposable
         {
             // A next-round event shows the state after the change; an opening roll shows the state
             // before it.
-            GameState opening0 = opening.Kind == "next-round"
+            GameState openingState = opening.Kind == "next-round"
                 ? opening.After! : opening.Before!;
             presentationVersion = opening.StateVersion;
-            board.State = opening0.Clone();
+            board.State = openingState.Clone();
             board.InvalidateVisual();
             Update();
             // The higher die goes to the side that moves first, e.g. dice 3 and 5 with Red to move
             // show Red 5 and the other side 3.
-            int first = Math.Max(opening0.Die1, opening0.Die2);
-            int second = Math.Min(opening0.Die1, opening0.Die2);
-            await AnimateOpeningRoll(opening.RollId, opening0.Turn == Side.Red
-                ? second : first, opening0.Turn == Side.Red ? first : second,
-                opening0.Turn);
+            int first = Math.Max(openingState.Die1, openingState.Die2);
+            int second = Math.Min(openingState.Die1, openingState.Die2);
+            await AnimateOpeningRoll(opening.RollId, openingState.Turn == Side.Red
+                ? second : first, openingState.Turn == Side.Red ? first : second,
+                openingState.Turn);
             await DrainPresentationEvents(session);
         }
         finally

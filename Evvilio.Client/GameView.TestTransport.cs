@@ -74,7 +74,7 @@ public sealed partial class GameView : UserControl, IDisposable
                 // Clearing pending before the post means a failed post is not retried unless
                 // another Save arrives.
                 var value = pending; pending = null;
-                try { using var _ = await transport.PostAsJsonAsync("api/preferences", value); _.EnsureSuccessStatusCode(); }
+                try { using var response = await transport.PostAsJsonAsync("api/preferences", value); response.EnsureSuccessStatusCode(); }
                 catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or ObjectDisposedException)
                 { CheckedAt = DateTimeOffset.MinValue; }
             }
@@ -107,7 +107,7 @@ public sealed partial class GameView : UserControl, IDisposable
             // active counts overlapping mutations; the finally block lowers it on every exit path,
             // so MaximumConcurrentMutations shows whether the client ever sent two at once.
             ++MutationCalls; MutationPaths.Add(path); ++active; MaximumConcurrentMutations = Math.Max(MaximumConcurrentMutations, active);
-            if (request.Headers.Contains("X-Evvilio-Development-Autoplay")) AutomatedPaths.Add(path);
+            if (request.Headers.Contains(DevelopmentWindow.AutomatedPlayHeader)) AutomatedPaths.Add(path);
             MutationId = request.Headers.GetValues("X-Nino65-Request-Id").Single(); MutationQuery = request.RequestUri!.Query;
             try
             {

@@ -28,7 +28,7 @@ public sealed partial class GameView : UserControl, IDisposable {
     private readonly bool ownsHttp;
     private readonly TimeSpan mutationTimeout;
     private readonly string languageCode;
-    private readonly bool he;
+    private readonly bool rightToLeft;
     private bool autoRollInFlight;
     private bool diceRolling;
     private bool autoBearingOff;

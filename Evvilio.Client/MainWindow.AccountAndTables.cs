@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
 
     private void BlockForAccount()
     {
-        DevelopmentWindow.Remove(OpenTestWindowButton);
+        DevelopmentWindow.Hide(OpenTestWindowButton);
         accountBlocked = true;
         savingInvitationAvailability = false;
         pendingAvailability = null;

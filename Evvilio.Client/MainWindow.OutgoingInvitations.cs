@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
             // Closing while a game is shown is cancelled, and the game is asked to leave. The
             // window stays open.
             e.Cancel = true;
-            if (GameHost.Content is GameView uncertainGame && uncertainGame.CanReturnToLobby)
+            if (GameHost.Content is GameView game && game.CanReturnToLobby)
                 RequestReturnToLobby();
             return;
         }

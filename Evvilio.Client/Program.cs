@@ -131,8 +131,8 @@ internal class Program
 
         var diagnosticsBypassLauncher = Array.IndexOf(args, "--self-test-game-view") >= 0;
         // Instance limits apply only on Windows and are skipped for the game-view self-test.
-        var controlledDevelopmentWindow = OperatingSystem.IsWindows() && !diagnosticsBypassLauncher;
-        var developmentWindow = controlledDevelopmentWindow && Array.IndexOf(args, "--development-window") >= 0;
+        var limitInstances = OperatingSystem.IsWindows() && !diagnosticsBypassLauncher;
+        var developmentWindow = limitInstances && Array.IndexOf(args, DevelopmentWindow.Argument) >= 0;
         DevelopmentWindow.Pair? developmentPair = null;
         if (developmentWindow && !DevelopmentWindow.TryParsePair(args, out developmentPair))
         {
@@ -143,11 +143,11 @@ internal class Program
         // A development pair acquires its slots together; otherwise a single slot is taken only
         // under the controlled window limit.
         var slot = developmentPair is null
-            ? (controlledDevelopmentWindow ? GameInstanceSlot.TryAcquire(out instanceIndex, developmentWindow) : null)
+            ? (limitInstances ? GameInstanceSlot.TryAcquire(out instanceIndex, developmentWindow) : null)
             : GameInstanceSlot.TryAcquirePair(developmentPair);
         try
         {
-            if (controlledDevelopmentWindow && slot is null)
+            if (limitInstances && slot is null)
             {
                 // Signals readiness even on refusal, so a waiting launcher is not left blocked.
                 if (developmentWindow) LauncherHealth.Ready();

@@ -400,20 +400,20 @@ public sealed partial class MainWindow : Window
         List<Control> displayed = [];
         foreach (LobbyEntry row in ordered)
         {
-            string friendId = row.Bot.Id;
+            string playerId = row.Bot.Id;
             var presentation = new LobbyRowPresentation(
                 row,
                 players.GetValueOrDefault(row.Opponent),
                 languageCode,
                 playable,
                 lobbyActionInFlight,
-                lobbyFriendIds.Contains(friendId),
-                friendId != localUserId && CanRequestFriend(friendId),
+                lobbyFriendIds.Contains(playerId),
+                playerId != localUserId && CanRequestFriend(playerId),
                 5);
             // A control is reused only if its presentation record compares equal. Otherwise a new
             // control is built. Remove also stops two rows with the same id from sharing one
             // control.
-            if (!existingRows.Remove(friendId, out Control? control) || !Equals(control.Tag, presentation))
+            if (!existingRows.Remove(playerId, out Control? control) || !Equals(control.Tag, presentation))
             {
                 control = Row(row, playable, displayed.Count, host == MatchRows);
             }

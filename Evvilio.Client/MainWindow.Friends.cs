@@ -385,7 +385,7 @@ public sealed partial class MainWindow
         await RefreshFriends(true);
     }
 
-    private Task InviteLobbyFriend(LobbyEntry entry)
+    private Task RequestLobbyFriend(LobbyEntry entry)
         => RequestFriend(entry.Bot.Id, new FriendPlayer(entry.Name, entry.Avatar, entry.Portrait, entry.Rating));
 
     private async Task RequestFriend(string playerId, FriendPlayer player, string? resultId = null)

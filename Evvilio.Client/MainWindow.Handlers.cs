@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
         // No selection gives index -1, which cannot index the code list.
         if (LanguageBox.SelectedIndex < 0) return;
         languageCode = codes[LanguageBox.SelectedIndex];
-        hebrew = UiText.IsRtl(languageCode);
+        rightToLeft = UiText.IsRtl(languageCode);
         if (!visualQa)
         {
             // The folder may not exist yet on first run, so create it before writing the language
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
 
     private async void RequestHistoryOpponentFriend(HistoryGame game, string opponentId) =>
         await RequestFriend(opponentId,
-            new FriendPlayer(game.Opponent, game.OpponentAvatar, (string?)null, game.OpponentRating),
+            new FriendPlayer(game.Opponent, game.OpponentAvatar, null, game.OpponentRating),
             game.Id);
 
     private async void OpenAccountOverlay(object? sender, RoutedEventArgs e)

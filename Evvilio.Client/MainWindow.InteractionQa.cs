@@ -14,8 +14,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using AvaloniaInput = Avalonia.Input;
-using AvaloniaCheckBox = Avalonia.Controls.CheckBox;
+using Avalonia.Input;
 using Color = Avalonia.Media.Color;
 using Colors = Avalonia.Media.Colors;
 using Brushes = Avalonia.Media.Brushes;
@@ -57,13 +56,13 @@ public sealed partial class MainWindow : Window
                 var surface = control.GetVisualDescendants().OfType<Border>().Single(part => part.Name == "Background").Background as ISolidColorBrush;
                 Check(surface is not null && surface.Color == Color.Parse("#513B2C"), "A lobby picker did not keep its dark hover surface.");
                 await CaptureQa($"{language}-{control.Name}-hover");
-                control.Focus(AvaloniaInput.NavigationMethod.Unspecified);
+                control.Focus(NavigationMethod.Unspecified);
                 // F4 is sent as a key event on the focused picker, so the dropdown opens through
                 // the keyboard path.
-                control.RaiseEvent(new AvaloniaInput.KeyEventArgs
+                control.RaiseEvent(new KeyEventArgs
                 {
-                    RoutedEvent = AvaloniaInput.InputElement.KeyDownEvent,
-                    Key = AvaloniaInput.Key.F4
+                    RoutedEvent = InputElement.KeyDownEvent,
+                    Key = Key.F4
                 });
                 await CaptureQa($"{language}-{control.Name}-open");
                 Check(control.IsDropDownOpen, "The picker did not open.");

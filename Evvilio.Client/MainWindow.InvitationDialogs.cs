@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
             Topmost = true,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = new SolidColorBrush(Color.Parse("#102E39")),
-            FlowDirection = hebrew ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
+            FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
         };
         scope.dialog.Opened += scope.OnDialogOpened;
         scope.progress = new ProgressBar
@@ -222,10 +222,10 @@ public sealed partial class MainWindow : Window
         }
         invitationDialogOpen = true;
         scope.terminalStatus = null;
-        scope.dialog = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        scope.closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         scope.progress = new ProgressBar
         {
-            FlowDirection = hebrew ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
+            FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
             Minimum = 0,
             Maximum = 60,
             Height = 10,
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window
             Task watch = Task.Run(scope.WatchInvitationAsync);
             try
             {
-                await ShowEmbeddedDialog(content, 520, scope.dialog, scope.CancelFromEscape);
+                await ShowEmbeddedDialog(content, 520, scope.closed, scope.CancelFromEscape);
             }
             finally
             {
@@ -476,7 +476,7 @@ public sealed partial class MainWindow : Window
     {
         public OutgoingInvitationContext context = null!;
         public string? terminalStatus;
-        public TaskCompletionSource dialog = null!;
+        public TaskCompletionSource closed = null!;
         public ProgressBar progress = null!;
         public TextBlock message = null!;
         public Button cancel = null!;
@@ -492,7 +492,7 @@ public sealed partial class MainWindow : Window
             if (owner.outgoingInvitation.Pending is not { } pending || pending.GameId != null)
             {
                 terminalStatus ??= "cancelled";
-                dialog.TrySetResult();
+                closed.TrySetResult();
             }
             else cancel.IsEnabled = true;
         }
@@ -527,7 +527,7 @@ public sealed partial class MainWindow : Window
                         }
                         if (observation is OutgoingInvitationObservation.Terminal or OutgoingInvitationObservation.Accepted
                             || owner.outgoingInvitation.Pending?.InvitationId != invitation.Id)
-                            dialog.TrySetResult();
+                            closed.TrySetResult();
                     });
                 }
                 catch (Exception error) when (error is not OperationCanceledException)

@@ -70,7 +70,7 @@ public sealed partial class MainWindow
         using var request = new HttpRequestMessage(HttpMethod.Get, "api/account?limit=20&revision=1");
         // The ETag is sent only when it was stored for this same generation, so one account's
         // cached history is never revalidated against another's.
-        if (historyRevision.revision == generation && historyRevision.etag is not null)
+        if (historyRevision.generation == generation && historyRevision.etag is not null)
             request.Headers.TryAddWithoutValidation("If-None-Match", historyRevision.etag);
         using var response = await lobbyHttp.SendAsync(request, token);
         // Failed statuses are ignored, and a 304 lands here too, leaving the current list as it
@@ -194,8 +194,8 @@ public sealed partial class MainWindow
         const int attributeCaptionColor = 35, attributeTextColor = 36;
         // Passed to DwmSetWindowAttribute as COLORREF values, which use 0x00BBGGRR byte order.
         // Dialogs get a different caption colour.
-        int caption = dialog ? unchecked((int)0x00392E10) : unchecked((int)0x000F1621);
-        int text = unchecked((int)0x00DEF5FF);
+        int caption = dialog ? 0x00392E10 : 0x000F1621;
+        int text = 0x00DEF5FF;
         DwmSetWindowAttribute(handle, attributeCaptionColor, ref caption, sizeof(int));
         DwmSetWindowAttribute(handle, attributeTextColor, ref text, sizeof(int));
     }
@@ -205,25 +205,25 @@ public sealed partial class MainWindow
         if (!visualQa) return;
         // Deterministic, statistically varied activity for visually validating the
         // redesigned lobby. The production client starts without forged rooms.
-        var legendBots = BotRoster.All
+        var seedBots = BotRoster.All
             .Where(bot => bot.Points < PlayerRanks.Grandmaster.MinimumPoints)
             .ToArray();
-        for (var i = 0; i < legendBots.Length; i++)
+        for (var i = 0; i < seedBots.Length; i++)
         {
-            var bot = legendBots[i];
+            var bot = seedBots[i];
             var playing = !bot.IsPrivate && i % 5 == 4;
-            // The modulo by 20 assumes there are at least 20 entries in legendBots.
-            var opponent = playing ? legendBots[(i + 7) % 20].UserName : "";
+            // The modulo by 20 assumes there are at least 20 entries in seedBots.
+            var opponent = playing ? seedBots[(i + 7) % 20].UserName : "";
             single.Add(new(bot, opponent, bot.IsPrivate ? "private" : playing ? "playing" : "available",
                 playing ? 1 + i % 8 : 0, null, null));
         }
-        for (var i = 0; i < legendBots.Length; i++)
+        for (var i = 0; i < seedBots.Length; i++)
         {
             // Shifts the roster by 8 so that the match tab shows the players in a different order
             // from the single tab.
-            var bot = legendBots[(i + 8) % legendBots.Length];
+            var bot = seedBots[(i + 8) % seedBots.Length];
             var playing = !bot.IsPrivate && i % 4 == 0;
-            var opponent = playing ? legendBots[(i + 13) % 20].UserName : "";
+            var opponent = playing ? seedBots[(i + 13) % 20].UserName : "";
             match.Add(new(bot, opponent, bot.IsPrivate ? "private" : playing ? "playing" : "available",
                 playing ? 2 + i % 10 : 0, null, null));
         }
@@ -244,7 +244,7 @@ public sealed partial class MainWindow
     private void ApplyLanguage()
     {
         ReturnFromAwayButton.Content = WhiteLabel(T("חזרה ללובי", "Return to lobby"));
-        FlowDirection = hebrew ? Avalonia.Media.FlowDirection.RightToLeft : Avalonia.Media.FlowDirection.LeftToRight;
+        FlowDirection = rightToLeft ? Avalonia.Media.FlowDirection.RightToLeft : Avalonia.Media.FlowDirection.LeftToRight;
         ApplyFriendsDirection();
         RefreshLobbyMessageLanguage();
         LobbyTitle.Text = T("מועדון השש־בש", "Backgammon club");
@@ -289,7 +289,7 @@ public sealed partial class MainWindow
     private static TextBlock WhiteLabel(string text) => new() { Text = text, Foreground = Brushes.White };
     private void ApplyPickerLanguage()
     {
-        RefreshMatchTargetLabels();
+        ApplyStatusFilterDirection();
         RefreshSeriesLabels();
         ApplyInvitationLanguage();
         // ComboBoxItem.Content is a plain string, not a bindable element, so
@@ -310,14 +310,14 @@ public sealed partial class MainWindow
         ];
         // Index into StatusFilterLabels, whose rows follow this same language order; an unknown
         // code gives -1 and is clamped to 0, so it falls back to the first row.
-        var ui = Math.Max(0, Array.IndexOf(new[] { "he", "en", "tr", "fa", "el", "ru", "de", "ar", "ja", "ka" }, languageCode));
+        var languageRow = Math.Max(0, Array.IndexOf(UiText.Codes, languageCode));
         var previousSelection = StatusFilter.SelectedIndex;
         // Only the first four items are relabelled, one for each column of a StatusFilterLabels
         // row.
         for (var item = 0; item < 4; item++)
         {
             if (StatusFilter.Items[item] is ComboBoxItem comboItem)
-                comboItem.Content = StatusFilterLabels[ui][item];
+                comboItem.Content = StatusFilterLabels[languageRow][item];
         }
         // Clearing the selection and then restoring it makes the closed picker's caption pick up
         // the new item text. Restoring -1 leaves the placeholder.
@@ -326,7 +326,7 @@ public sealed partial class MainWindow
         // Only runs in visual QA mode, and only when something is selected; it checks that the
         // caption now shows the translated label.
         if (visualQa && previousSelection >= 0 &&
-            StatusFilter.SelectionBoxItem?.ToString() != StatusFilterLabels[ui][previousSelection])
+            StatusFilter.SelectionBoxItem?.ToString() != StatusFilterLabels[languageRow][previousSelection])
             throw new InvalidOperationException(
                 "Selected filter caption did not change with the interface language.");
     }
@@ -334,7 +334,7 @@ public sealed partial class MainWindow
     /// Translate receives English first and Hebrew second, the reverse of this helper's parameter
     /// order.
     /// </summary>
-    private string T(string h, string e) => UiText.Translate(languageCode, e, h);
+    private string T(string hebrew, string english) => UiText.Translate(languageCode, english, hebrew);
 
     private string QuickPlayLabel() =>
         MatchTabContent.IsVisible
@@ -463,7 +463,7 @@ public sealed partial class MainWindow
     }
 
     private void SingleTab_Click(object? sender, RoutedEventArgs e) => SetLobbyTab(false, false);
-    private void RefreshMatchTargetLabels()
+    private void ApplyStatusFilterDirection()
     {
         StatusFilter.FlowDirection = FlowDirection;
     }

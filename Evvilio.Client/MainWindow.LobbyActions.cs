@@ -156,13 +156,13 @@ public sealed partial class MainWindow : Window
         if (await ChooseClock(T("חפש יריב", "Find an opponent"), games, games > 1, false, false) is not { } choice
             || !BeginLobbyAction("searching", false))
             return;
-        games = choice.Item1;
+        games = choice.Target;
         try
         {
             QuickPlayButton.Content = QuickPlayCaption(T("מחפש יריב…", "Finding an opponent…"));
             // Waits a random two to three seconds before sending the matchmaking request.
             await Task.Delay(Random.Shared.Next(2000, 3001));
-            BeginOutgoingInvitation("api/invitations/matchmake", new { OpponentId = lastOpponentId, Games = games, Clock = choice.Item2 }, T("יריב", "Opponent"), games, null);
+            BeginOutgoingInvitation("api/invitations/matchmake", new { OpponentId = lastOpponentId, Games = games, Clock = choice.Pace }, T("יריב", "Opponent"), games, null);
             await SendPendingInvitation();
         }
         finally

@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
             MinHeight = 42,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ClipToBounds = true,
-            FlowDirection = hebrew ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
+            FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
         };
         var rank = entry.Bot.Rank;
         var identity = new StackPanel
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
                !string.IsNullOrEmpty(entry.Bot.Id) && CanRequestFriend(entry.Bot.Id))
         {
             var friendInvitation = new MenuItem { Header = T("הוספת חבר", "Add a friend") };
-            friendInvitation.Click += async (_, _) => await InviteLobbyFriend(entry);
+            friendInvitation.Click += async (_, _) => await RequestLobbyFriend(entry);
             identity.ContextMenu = new ContextMenu { Items = { friendInvitation } };
             // A transparent background makes the whole identity area hit-testable, so right-click
             // opens the menu anywhere on it.
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
             string accessibleName = T("הוספת חבר", "Add a friend");
             AutomationProperties.SetName(add, accessibleName);
             ToolTip.SetTip(add, accessibleName);
-            add.Click += async (_, _) => await InviteLobbyFriend(entry);
+            add.Click += async (_, _) => await RequestLobbyFriend(entry);
             // Index 1 places the add button right after the avatar badge, before the name.
             identity.Children.Insert(1, add);
         }
@@ -273,10 +273,9 @@ public sealed partial class MainWindow : Window
     private async Task<HumanInvitation[]?> SendLobbyHeartbeat(string? tracked,
                                                               CancellationToken token)
     {
-        var availability = invitationAvailability;
         // Asks for a 5-point pairing when the match tab is showing or availability is match-only.
         // Otherwise it asks for single games (1).
-        int target = MatchTabContent.IsVisible || availability is { Single: false, Match: true } ? 5 : 1;
+        int target = MatchTabContent.IsVisible || invitationAvailability is { Single: false, Match: true } ? 5 : 1;
         // Pairing is requested only when the user can take a pair right now. Otherwise presence is
         // sent as paused.
         string path = CanReceiveLobbyPair
@@ -362,7 +361,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                string? rematchSeat = (GameHost.Content as GameView)?.RematchOpponentId;
+                string? rematchOpponentId = (GameHost.Content as GameView)?.RematchOpponentId;
                 // An accepted series game opens only if it was never opened before and has not
                 // expired. The id is recorded only when OpenSessionGame returns true, so a failed
                 // open is tried again on the next poll.
@@ -376,7 +375,7 @@ public sealed partial class MainWindow : Window
                     joined.GameId, joined.SenderName, joined.TargetPoints))
                     openedPublishedSeries.Add(joined.Id);
                 else if (invitations.Where(value =>
-                    (rematchSeat is null || value.SenderId == rematchSeat) &&
+                    (rematchOpponentId is null || value.SenderId == rematchOpponentId) &&
                     value.RecipientId == localUserId && value.Status == "pending" &&
                     value.ExpiresAt > DateTimeOffset.UtcNow)
                     .OrderBy(value => value.CreatedAt)
@@ -393,9 +392,9 @@ public sealed partial class MainWindow : Window
     {
         // Match rows are fixed at 5 points on the normal clock. Single rows ask the user, and a
         // null answer means the user cancelled.
-        int target = matchRow ? 5 : 1;
+        int target = matchRow ? BotSeriesTarget : 1;
         (int points, string clock)? selected = matchRow
-            ? (5, "normal")
+            ? (BotSeriesTarget, "normal")
             : await ChooseClock(T("שלח הזמנה", "Send invitation"), target);
         if (selected is null) return;
         target = selected.Value.points;

@@ -129,9 +129,9 @@ public sealed partial class MainWindow : Window
             return;
         // Keyboard dismissal looks only at the four buttons that are rendered. It prefers a back
         // action over close, so Escape first goes up one page.
-        var chromeButton = buttons.Take(4).ToArray();
-        var backAction = chromeButton.FirstOrDefault(button => IsLobbyMessageBackAction(button));
-        var closeAction = chromeButton.FirstOrDefault(button => button.Action == "close");
+        var renderedButtons = buttons.Take(4).ToArray();
+        var backAction = renderedButtons.FirstOrDefault(button => IsLobbyMessageBackAction(button));
+        var closeAction = renderedButtons.FirstOrDefault(button => button.Action == "close");
         if ((backAction ?? closeAction) is { } action)
             await RunLobbyMessageAction(message, action);
     }

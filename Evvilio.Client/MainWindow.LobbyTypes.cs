@@ -16,7 +16,6 @@ using Avalonia.Media;
 using Evvilio.Game;
 using Evvilio.Update;
 using System.Text.Json.Nodes;
-using ThemeMode = Avalonia.Styling.ThemeVariant;
 namespace Evvilio.Client;
 public sealed partial class MainWindow : Window
 {

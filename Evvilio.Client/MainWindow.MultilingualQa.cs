@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window {
                         // every pair is checked once.
                         if (bounds.Any(rect => rect == default) ||
                             bounds.SelectMany((rect, index) => bounds.Take(index)
-                                .Select(others => rect.Intersects(others)))
+                                .Select(other => rect.Intersects(other)))
                             .Any(overlap => overlap))
                             throw new InvalidOperationException(
                                 $"Lobby header controls overlap or clip at {width} in {code}.");

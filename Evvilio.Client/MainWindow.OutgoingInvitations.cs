@@ -323,7 +323,7 @@ public sealed partial class MainWindow : Window
         Directory.CreateDirectory(Path.GetDirectoryName(LastOpponentFile)!);
         File.WriteAllText(LastOpponentFile, bot.Id);
         // The target is 5 points when the match tab is visible and 1 otherwise.
-        var game = new GameView(languageCode, bot.Id, MatchTabContent.IsVisible ? 5 : 1, GetGamePreferences());
+        var game = new GameView(languageCode, bot.Id, MatchTabContent.IsVisible ? BotSeriesTarget : 1, GetGamePreferences());
         game.BackRequested += RequestReturnToLobby;
         game.AccountRejected += OnGameAccountRejected;
         game.RatingSettled += OnGameRatingSettled;
@@ -563,7 +563,7 @@ public sealed partial class MainWindow : Window
     }
 
     private TextAlignment FriendDataAlignment =>
-        hebrew ? TextAlignment.Right : TextAlignment.Left;
+        rightToLeft ? TextAlignment.Right : TextAlignment.Left;
 
     private void ApplyFriendsDirection()
     {

@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemsSource = targets.Select(value => DialogChoice(allowSingle && value == 1 ? T("משחק בודד", "Single game")
-                : value + (hebrew ? " סיבובים" : " games"))).ToArray(),
+                : value + (rightToLeft ? " סיבובים" : " games"))).ToArray(),
             SelectedIndex = allowSingle ? 0 : target == 3 ? 0 : target == 7 ? 2 : 1
         };
         var paceChoices = ClockChoices(pace);

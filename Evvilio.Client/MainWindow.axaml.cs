@@ -156,8 +156,8 @@ public sealed partial class MainWindow : Window
             AddCell(line, "—", 1);
             // The host rating is looked up by matching the host id against the entries in match;
             // when no entry matches, a dash is shown.
-            var rating = match.FirstOrDefault(entry => entry.Bot.Id == row.HostId);
-            AddCell(line, rating?.Rating.ToString() ?? "—", 2);
+            var hostEntry = match.FirstOrDefault(entry => entry.Bot.Id == row.HostId);
+            AddCell(line, hostEntry?.Rating.ToString() ?? "—", 2);
             AddCell(line, $"{T($"{row.TargetPoints} נקודות", $"{row.TargetPoints} points")} · {ClockLabel(row.Pace)}", 3);
             AddCell(line, "0", 4);
             action.SetValue(Grid.ColumnProperty, 5);

@@ -29,7 +29,7 @@ namespace Evvilio.Client
         LocalAccountLease? accountLease;
         bool accountBlocked = false;
         readonly List<LobbyEntry> single=[],match=[];
-        bool hebrew=true;
+        bool rightToLeft=true;
         string languageCode="he",singleSort="Rating",matchSort="Rating";
         bool singleAscending=false,matchAscending=false;
         bool lobbyActionInFlight;
@@ -48,7 +48,7 @@ namespace Evvilio.Client
         bool profileRefreshInFlight;
         DateTimeOffset profileRefreshAfter = DateTimeOffset.MinValue;
         DateTimeOffset nextHistoryRefresh;
-        (int revision,string? etag) historyRevision=(-1,null);
+        (int generation,string? etag) historyRevision=(-1,null);
         int accountGeneration;
         int gamePreferencesGeneration=-1;
         GameView.PreferencesSession? gamePreferences=new(null,null);
@@ -332,14 +332,14 @@ namespace Evvilio.Client
             // Re-read from the list so languageCode is always one of the supported codes even when
             // the file or culture held something else.
             languageCode=codes[LanguageBox.SelectedIndex];
-            hebrew=UiText.IsRtl(languageCode);
+            rightToLeft=UiText.IsRtl(languageCode);
             LanguageBox.SelectionChanged+=(_,_)=>
             {
                 // SelectedIndex can be -1 while the list is repopulated; indexing codes with it
                 // would throw.
                 if(LanguageBox.SelectedIndex<0)return;
                 languageCode=codes[LanguageBox.SelectedIndex];
-                hebrew=UiText.IsRtl(languageCode);
+                rightToLeft=UiText.IsRtl(languageCode);
                 // Visual QA switches languages automatically and must not overwrite the user's
                 // saved language.
                 if(!visualQa){Directory.CreateDirectory(Path.GetDirectoryName(LanguageFile)!);File.WriteAllText(LanguageFile,languageCode);}
